@@ -7,12 +7,12 @@ namespace IsometricView;
 /// </summary>
 internal static class CameraRelativeMovement
 {
-    internal static System.Numerics.Vector3 ToNumerics(Vector3 value)
+    internal static System.Numerics.Vector3 ToNumerics(this Vector3 value)
     {
         return new(value.x, value.y, value.z);
     }
 
-    internal static Vector3 ToUnity(System.Numerics.Vector3 value)
+    internal static Vector3 ToUnity(this System.Numerics.Vector3 value)
     {
         return new(value.X, value.Y, value.Z);
     }

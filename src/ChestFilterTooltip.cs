@@ -16,7 +16,7 @@ namespace IsometricView;
 /// </summary>
 internal static class ChestFilterTooltip
 {
-    internal const string PluginId = "example.valheim.vanillachestitemcategory";
+    internal const string PluginId = "mironia.valheim.vanillachestitemcategory";
     private static Action<Hud, Player> track;
     private static Action flush;
 

@@ -257,7 +257,7 @@ internal static class CutMeshBuilder
                         // own attributes, and OnPlane false keeps it out of the cap.
                         clipped.Clear(); clipped.Add(new ClipPoint(ToN(input.Positions[ia]), System.Numerics.Vector3.UnitX, false)); clipped.Add(new ClipPoint(ToN(input.Positions[ib]), System.Numerics.Vector3.UnitY, false)); clipped.Add(new ClipPoint(ToN(input.Positions[ic]), System.Numerics.Vector3.UnitZ, false));
                     }
-                    else if (face == DungeonFace.HideRoof) continue;
+                    else if (face == DungeonFace.Hide) continue;
                     else TriangleClip.Below(ToN(input.Positions[ia]), ToN(input.Positions[ib]), ToN(input.Positions[ic]), new System.Numerics.Vector4(plane.x, plane.y, plane.z, plane.w), below, clipped);
                 }
                 else TriangleClip.Below(ToN(input.Positions[ia]), ToN(input.Positions[ib]), ToN(input.Positions[ic]), new System.Numerics.Vector4(plane.x, plane.y, plane.z, plane.w), below, clipped);

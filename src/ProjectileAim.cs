@@ -84,4 +84,21 @@ internal static class ProjectileAim
             : camera.transform.forward;
     }
 
+    /// <summary>
+    /// Called by the FireProjectileBurst transpiler with the spread it is about to use. The local
+    /// player's bow or crossbow shot under isometric control flies exactly along the solved aim,
+    /// so it gets no spread; every other shot keeps the game's spread.
+    /// </summary>
+    internal static float Accuracy(float spread, Attack attack)
+    {
+        Plugin plugin = Plugin.Instance;
+        if (plugin == null || attack == null) return spread;
+        try
+        {
+            Player player = Owner(attack) as Player;
+            return plugin.Guard.IsLocal(player) && plugin.Guard.IsGameplayInputAllowed() && plugin.CameraController.Active
+                && plugin.CameraController.Camera && MouseAimController.IsRanged(Weapon(attack)) ? 0f : spread;
+        }
+        catch (System.Exception exception) { plugin.Fail(exception); return spread; }
+    }
 }

@@ -1,0 +1,11 @@
+// How the room cutaway shows one building part: as the game draws it, hidden, cut at a height, or
+// protected from the occlusion fade.
+namespace IsometricView;
+
+internal enum PartView
+{
+    Native,
+    Hidden,
+    Cut,
+    Protected
+}

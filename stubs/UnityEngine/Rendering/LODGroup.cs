@@ -1,0 +1,29 @@
+// Stand-ins for Unity's LODGroup and LOD: the levels and sizes kept as set.
+namespace UnityEngine
+{
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public Renderer[] renderers;
+
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+        {
+            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+            this.renderers = renderers;
+        }
+    }
+
+    public class LODGroup : Component
+    {
+        private LOD[] lods = new LOD[0];
+
+        public bool enabled { get; set; } = true;
+        public float size { get; set; } = 1f;
+        public Vector3 localReferencePoint { get; set; }
+        public int lodCount => lods.Length;
+
+        public LOD[] GetLODs() => (LOD[])lods.Clone();
+
+        public void SetLODs(LOD[] scriptingLODs) => lods = (LOD[])scriptingLODs.Clone();
+    }
+}
