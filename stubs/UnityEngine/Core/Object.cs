@@ -200,7 +200,10 @@ namespace UnityEngine
             GameObject sourceRoot = original as GameObject ?? (original as Component)?.owner;
             if (sourceRoot == null)
             {
-                Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
+                Object copy = (Object)original.MemberwiseClone();
+                copy.instanceId = ++nextInstanceId;
+                copy.destroyed = copy.destroying = false;
+                live.Add(copy);
                 Dictionary<Object, Object> none = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
                 CopyFields(original, copy, none);
                 copy.name = original.name + "(Clone)";
