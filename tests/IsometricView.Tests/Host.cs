@@ -47,6 +47,7 @@ internal sealed class Host : IDisposable
         Player = new GameObject("Player", typeof(CapsuleCollider)) { layer = LayerMask.NameToLayer("character") }.AddComponent<Player>();
         CapsuleCollider body = Player.GetComponent<CapsuleCollider>();
         body.height = 1.8f; body.radius = 0.4f; body.center = new Vector3(0f, 0.9f, 0f);
+        Player.gameObject.AddComponent<PlayerController>();
         Player.m_localPlayer = Player;
         GameObject view = new GameObject("Main Camera") { tag = "MainCamera" };
         Camera = view.AddComponent<Camera>();
