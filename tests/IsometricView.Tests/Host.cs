@@ -36,6 +36,7 @@ internal sealed class Host : IDisposable
         EngineLoop.Reset(); Chainloader.Reset(); ZInput.Reset();
         Console.s_visible = TextInput.s_visible = Menu.s_visible = Menu.s_active = false;
         Minimap.s_open = Minimap.s_textInput = StoreGui.s_visible = ZNet.s_passwordDialogShowing = false;
+        Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
         typeof(InputContextGuard).GetField("cachedPluginCount", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, -1);
         Directory.CreateDirectory(ConfigFolder);
         Paths.ConfigPath = ConfigFolder;
