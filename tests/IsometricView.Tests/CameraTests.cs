@@ -16,7 +16,6 @@ public class CameraTests
         Assert.Equal(0f, Vector3.Distance(view.position + view.forward * distance, player + Vector3.up * 2f), 2);
     }
 
-    // The game's player carries a PlayerController, which the plug-in asks whether input goes to the player.
     [Fact]
     public void ToggleKeyFlipsTheViewSavesItAndGivesTheCameraBack()
     {
