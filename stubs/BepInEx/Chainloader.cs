@@ -12,16 +12,6 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         /// <summary>
-        /// Starts every BepInPlugin type the assemblies hold.
-        /// </summary>
-        public static void Load(params Assembly[] assemblies)
-        {
-            Load(assemblies.SelectMany(assembly => assembly.GetTypes())
-                .Where(type => !type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
-                .ToArray());
-        }
-
-        /// <summary>
         /// A type named by another's BepInDependency starts before it. Each plug-in is listed in
         /// PluginInfos before AddComponent runs its Awake, so it sees itself and those before it.
         /// </summary>

@@ -50,19 +50,17 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
 
@@ -81,7 +79,7 @@ namespace BepInEx.Configuration
         private T typedValue;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+            : base(configFile, definition, typeof(T), description)
         {
             typedValue = Clamp(defaultValue);
         }

@@ -20,7 +20,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigFile
@@ -93,8 +92,6 @@ namespace BepInEx.Configuration
                 {
                     lines.Add("");
                     if (!string.IsNullOrEmpty(entry.Description.Description)) lines.Add("## " + entry.Description.Description.Replace("\n", "\n## "));
-                    lines.Add("# Setting type: " + entry.SettingType.Name);
-                    lines.Add("# Default value: " + TomlTypeConverter.ConvertToString(entry.DefaultValue));
                     if (entry.Description.AcceptableValues != null) lines.Add(entry.Description.AcceptableValues.ToDescriptionString());
                     lines.Add(entry.Definition.Key + " = " + entry.GetSerializedValue());
                 }

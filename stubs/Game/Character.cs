@@ -7,18 +7,8 @@ public class Character : MonoBehaviour
     public enum Faction
     {
         Players,
-        AnimalsVeg,
         ForestMonsters,
-        Undead,
-        Demon,
-        MountainMonsters,
-        SeaMonsters,
-        PlainsMonsters,
-        Boss,
-        MistlandsMonsters,
-        Dverger,
-        PlayerSpawned,
-        TrainingDummy
+        PlayerSpawned
     }
 
     private static readonly List<Character> s_characters = new List<Character>();

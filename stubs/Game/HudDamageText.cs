@@ -14,21 +14,9 @@ public class DamageText : MonoBehaviour
         public float m_timer;
     }
 
-    public static DamageText instance { get; private set; }
-
     public float m_maxTextDistance = 30f;
     public float m_textDuration = 1.5f;
     public readonly List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
-
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     /// <summary>
     /// The only Transform.position read here is the camera's, which decides the range.

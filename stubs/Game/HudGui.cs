@@ -118,19 +118,10 @@ public class GuiBar : MonoBehaviour
         m_value = Mathf.Clamp01(value);
         m_bar.sizeDelta = new Vector2(m_width * m_value, m_bar.sizeDelta.y);
     }
-
-    public float GetValue() => m_value;
-
-    public void SetColor(Color color)
-    {
-        m_bar.GetComponent<Image>().color = color;
-    }
 }
 
 public class KeyHints : MonoBehaviour
 {
-    public static KeyHints instance { get; private set; }
-
     public GameObject m_buildHints;
     public GameObject m_combatHints;
     public GameObject m_inventoryHints;
@@ -141,7 +132,6 @@ public class KeyHints : MonoBehaviour
 
     private void Awake()
     {
-        instance = this;
         m_buildHints = Hint("BuildHints");
         m_combatHints = Hint("CombatHints");
         m_inventoryHints = Hint("InventoryHints");
@@ -156,11 +146,6 @@ public class KeyHints : MonoBehaviour
         GameObject hint = Hud.Element<RectTransform>(name, transform).gameObject;
         hint.SetActive(false);
         return hint;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
     }
 
     private void Update()
@@ -195,7 +180,6 @@ public class InventoryGui : MonoBehaviour
 
     internal Animator m_animator;
     internal int m_hiddenFrames = 9999;
-    internal Container m_currentContainer;
 
     private void Awake()
     {
@@ -219,13 +203,11 @@ public class InventoryGui : MonoBehaviour
 
     public void Show(Container container)
     {
-        m_currentContainer = container;
         m_animator.SetBool("visible", true);
     }
 
     public void Hide()
     {
-        m_currentContainer = null;
         m_animator.SetBool("visible", false);
     }
 }

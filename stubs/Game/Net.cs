@@ -28,7 +28,6 @@ public class ZNet : MonoBehaviour
 {
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
         /// <summary>
         /// True when the player shares their position on the map.

@@ -25,7 +25,6 @@ public partial class Player : Humanoid
     /// What the player looks at and can interact with, found each frame by FindHoverObject.
     /// </summary>
     public GameObject m_hovering;
-    public Character m_hoveringCreature;
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -70,12 +69,11 @@ public partial class Player : Humanoid
         if (InPlaceMode())
         {
             m_hovering = null;
-            m_hoveringCreature = null;
             UpdatePlacement();
         }
         else
         {
-            FindHoverObject(out m_hovering, out m_hoveringCreature);
+            FindHoverObject(out m_hovering, out _);
             if (ZInput.GetKeyDown(KeyCode.E) && m_hovering) Interact(m_hovering, false, ZInput.GetKey(KeyCode.LeftShift));
             PlayerAttackInput(dt);
         }

@@ -1,5 +1,4 @@
 // Stand-ins for the game's PlayerController (whether the player takes input) and ZSyncAnimation (synced animator values).
-using System.Collections.Generic;
 using UnityEngine;
 
 public class PlayerController : MonoBehaviour
@@ -17,12 +16,7 @@ public class PlayerController : MonoBehaviour
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-
     public void SetBool(string name, bool value)
     {
-        m_bools[name] = value;
     }
-
-    public bool GetBool(string name) => m_bools.TryGetValue(name, out bool value) && value;
 }

@@ -11,8 +11,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => m_picked ? "" : m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
 
-    public string GetHoverName() => m_name;
-
     public bool CanBePicked() => !m_picked;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -28,8 +26,6 @@ public class TreeBase : MonoBehaviour, Hoverable
     public string m_name = "$prop_beech";
 
     public string GetHoverText() => m_name;
-
-    public string GetHoverName() => m_name;
 }
 
 public class TreeLog : MonoBehaviour, Hoverable
@@ -37,8 +33,6 @@ public class TreeLog : MonoBehaviour, Hoverable
     public string m_name = "$prop_treelog";
 
     public string GetHoverText() => m_name;
-
-    public string GetHoverName() => m_name;
 }
 
 public class MineRock : MonoBehaviour, Hoverable
@@ -46,8 +40,6 @@ public class MineRock : MonoBehaviour, Hoverable
     public string m_name = "$piece_deposit_copper";
 
     public string GetHoverText() => m_name;
-
-    public string GetHoverName() => m_name;
 }
 
 public class MineRock5 : MonoBehaviour, Hoverable
@@ -55,8 +47,6 @@ public class MineRock5 : MonoBehaviour, Hoverable
     public string m_name = "$piece_deposit_copper";
 
     public string GetHoverText() => m_name;
-
-    public string GetHoverName() => m_name;
 }
 
 public class Destructible : MonoBehaviour

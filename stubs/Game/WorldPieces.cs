@@ -5,7 +5,6 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
@@ -76,8 +75,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open";
 
-    public string GetHoverName() => m_name;
-
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !InventoryGui.instance) return false;
@@ -93,8 +90,6 @@ public class Door : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (m_open ? "$piece_door_close" : "$piece_door_open");
 
-    public string GetHoverName() => m_name;
-
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold) return false;
@@ -109,8 +104,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_bed_sleep";
 
-    public string GetHoverName() => m_name;
-
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold;
 }
 
@@ -119,8 +112,6 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
     public string m_name = "$piece_chair";
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
-
-    public string GetHoverName() => m_name;
 
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold;
 }
@@ -133,8 +124,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string m_name = "$piece_workbench";
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
-
-    public string GetHoverName() => m_name;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -150,8 +139,6 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_portal_tag";
 
-    public string GetHoverName() => m_name;
-
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold;
 }
 
@@ -162,13 +149,10 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
 {
     public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
 
-    public string m_name = "";
     public string m_hoverText = "";
     public Callback m_onUse;
 
     public string GetHoverText() => m_hoverText;
-
-    public string GetHoverName() => m_name;
 
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
 }
@@ -199,7 +183,6 @@ public class Smelter : MonoBehaviour
         GameObject node = new GameObject(name);
         node.transform.SetParent(transform, false);
         Switch port = node.AddComponent<Switch>();
-        port.m_name = "$piece_smelter";
         port.m_hoverText = hoverText;
         return port;
     }

@@ -12,10 +12,7 @@ public static class ZInput
     private static Dictionary<string, string> s_keyLocalizationMap = new Dictionary<string, string>
     {
         { "MouseLeft", "Left mouse button" },
-        { "MouseRight", "Right mouse button" },
-        { "MouseMiddle", "Middle mouse button" },
-        { "LeftShift", "Left Shift" },
-        { "RightShift", "Right Shift" }
+        { "LeftShift", "Left Shift" }
     };
     private static Vector2 s_mouseDelta;
     private static float s_scrollWheel;
@@ -47,8 +44,6 @@ public static class ZInput
     public static void SetMouseDelta(Vector2 delta) => s_mouseDelta = delta;
 
     public static void SetMouseScrollWheel(float value) => s_scrollWheel = value;
-
-    public static void SetGamepadActive(bool active) => s_gamepadActive = active;
 
     /// <summary>
     /// Releases everything and clears pointer, delta, wheel and gamepad state.

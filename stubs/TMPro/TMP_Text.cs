@@ -39,9 +39,6 @@ namespace TMPro
             set => sharedMaterial = value;
         }
 
-        public float preferredWidth => GetPreferredValues().x;
-        public float preferredHeight => GetPreferredValues().y;
-
         /// <summary>
         /// New texts get TextMeshPro's default font, made again if it was destroyed.
         /// </summary>

@@ -7,20 +7,14 @@ namespace UnityEngine
 {
     public enum CameraClearFlags
     {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        Skybox = 1
     }
 
     [Flags]
     public enum DepthTextureMode
     {
         None = 0,
-        Depth = 1,
-        DepthNormals = 2,
-        MotionVectors = 4
+        Depth = 1
     }
 
     public sealed class Camera : Behaviour
@@ -70,19 +64,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                List<Camera> cameras = new List<Camera>();
-                foreach (Object item in LiveObjects())
-                    if (item is Camera camera && camera.isActiveAndEnabled) cameras.Add(camera);
-                return cameras.ToArray();
-            }
-        }
-
-        public static int allCamerasCount => allCameras.Length;
-
         private int TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
         private int TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
@@ -98,8 +79,6 @@ namespace UnityEngine
 
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         public float aspect
         {
@@ -114,11 +93,6 @@ namespace UnityEngine
                 customAspect = value;
                 hasCustomAspect = true;
             }
-        }
-
-        public void ResetAspect()
-        {
-            hasCustomAspect = false;
         }
 
         /// <summary>
@@ -181,25 +155,6 @@ namespace UnityEngine
             return new Vector3(pixels.x + position.x * pixels.width, pixels.y + position.y * pixels.height, position.z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            Rect pixels = pixelRect;
-            return new Vector3((position.x - pixels.x) / pixels.width, (position.y - pixels.y) / pixels.height, position.z);
-        }
-
-        /// <summary>
-        /// The world point at viewport x, y and z units in front of the camera.
-        /// </summary>
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Unproject(position, out Vector3 nearPoint, out Vector3 farPoint);
-            float span = farPoint.z - nearPoint.z;
-            float t = span != 0f ? (-position.z - nearPoint.z) / span : 0f;
-            return cameraToWorldMatrix.MultiplyPoint3x4(Vector3.LerpUnclamped(nearPoint, farPoint, t));
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
         /// <summary>
         /// A ray from the near plane through the viewport point, pointing away from the camera.
         /// </summary>
@@ -210,8 +165,6 @@ namespace UnityEngine
             Vector3 origin = toWorld.MultiplyPoint3x4(nearPoint);
             return new Ray(origin, toWorld.MultiplyPoint3x4(farPoint) - origin);
         }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
 
         /// <summary>
         /// Camera-space points on the near and far clip planes under a viewport position.
@@ -271,16 +224,6 @@ namespace UnityEngine
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
             if (commandBuffers.TryGetValue(evt, out List<CommandBuffer> list)) list.Remove(buffer);
-        }
-
-        public void RemoveCommandBuffers(CameraEvent evt)
-        {
-            commandBuffers.Remove(evt);
-        }
-
-        public void RemoveAllCommandBuffers()
-        {
-            commandBuffers.Clear();
         }
 
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt) =>

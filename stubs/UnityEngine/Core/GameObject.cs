@@ -10,10 +10,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
         }
@@ -36,8 +32,6 @@ namespace UnityEngine
         private GameObject(bool bare)
         {
         }
-
-        public GameObject gameObject => this;
 
         public Transform transform => components.Count > 0 ? components[0] as Transform : null;
 
@@ -153,34 +147,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            List<T> results = new List<T>();
-            GetComponents(results);
-            return results.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component component in components)
-                if (component is T match) results.Add(match);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> results = new List<Component>();
-            foreach (Component component in components)
-                if (type.IsInstanceOfType(component)) results.Add(component);
-            return results.ToArray();
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         /// <summary>
@@ -194,17 +160,6 @@ namespace UnityEngine
             return results.Count > 0 ? results[0] : default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            List<Component> results = new List<Component>();
-            Collect(this, includeInactive, results, true);
-            foreach (Component component in results)
-                if (type.IsInstanceOfType(component)) return component;
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -213,8 +168,6 @@ namespace UnityEngine
             Collect(this, includeInactive, results, false);
             return results.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -256,35 +209,6 @@ namespace UnityEngine
                 if (match != null) return match;
             }
             return default;
-        }
-
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform node = transform; node != null; node = node.parentValue)
-            {
-                GameObject owner = node.owner;
-                if (owner == null || (!includeInactive && !owner.activeInHierarchy)) continue;
-                Component match = owner.GetComponent(type);
-                if (match != null) return match;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            List<T> results = new List<T>();
-            for (Transform node = transform; node != null; node = node.parentValue)
-            {
-                GameObject owner = node.owner;
-                if (owner == null || (!includeInactive && !owner.activeInHierarchy)) continue;
-                foreach (Component component in owner.components)
-                    if (component is T match) results.Add(match);
-            }
-            return results.ToArray();
         }
 
         /// <summary>

@@ -20,12 +20,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            using JsonDocument document = JsonDocument.Parse(json);
-            Fill(objectToOverwrite, document.RootElement);
-        }
-
         private static void Fill(object target, JsonElement element)
         {
             if (element.ValueKind != JsonValueKind.Object) return;

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => unscaledTime;
 
         internal static void Advance(float delta)
         {
@@ -56,44 +55,23 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
-        public static string version => "1.0.0";
-        public static string productName => "Valheim";
-
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
-        /// <summary>
-        /// Raised for every Debug log call.
-        /// </summary>
-        public static event LogCallback logMessageReceived;
-
-        internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     }
 
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
-        Warning = 2,
         Log = 3,
         Exception = 4
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
 
         private static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
-            Application.RaiseLog(text, message is Exception exception ? exception.StackTrace ?? "" : "", type);
             if (type == LogType.Log) System.Console.Out.WriteLine(text);
             else System.Console.Error.WriteLine("[" + type + "] " + text);
         }
@@ -102,7 +80,6 @@ namespace UnityEngine
     public enum ShadowQuality
     {
         Disable = 0,
-        HardOnly = 1,
         All = 2
     }
 
@@ -117,17 +94,14 @@ namespace UnityEngine
     public enum FogMode
     {
         Linear = 1,
-        Exponential = 2,
         ExponentialSquared = 3
     }
 
     public static class RenderSettings
     {
-        public static bool fog { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;
-        public static Color fogColor { get; set; } = Color.gray;
     }
 }

@@ -9,13 +9,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61
     }
@@ -116,15 +109,7 @@ namespace UnityEngine
         /// </summary>
         public static void Destroy(Object obj) => DestroyNow(obj);
 
-        public static void Destroy(Object obj, float t) => DestroyNow(obj);
-
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
 
         private static void DestroyNow(Object obj)
         {
@@ -152,16 +137,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] found = FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-            return found.Length > 0 ? found[0] : null;
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-
         /// <summary>
         /// Unity's finds skip objects flagged DontSave (such as HideAndDontSave helpers).
         /// </summary>
@@ -176,8 +151,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, false, default, default);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
@@ -186,9 +159,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, null, false, true, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, false, true, position, rotation);
-
         /// <summary>
         /// Copies a GameObject hierarchy (or the one a component lives on) with all components.
         /// References into the copied hierarchy are pointed at the copies, as Unity does; other
@@ -196,7 +166,7 @@ namespace UnityEngine
         /// </summary>
         private static Object Clone(Object original, Transform parent, bool worldPositionStays, bool placed, Vector3 position, Quaternion rotation)
         {
-            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (IsNull(original)) throw new ArgumentException("Object to instantiate is null.");
             GameObject sourceRoot = original as GameObject ?? (original as Component)?.owner;
             if (sourceRoot == null)
             {

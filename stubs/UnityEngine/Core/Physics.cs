@@ -41,10 +41,6 @@ namespace UnityEngine
             get => m_Collider;
             internal set => m_Collider = value;
         }
-
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -73,16 +69,6 @@ namespace UnityEngine
         /// The nearest point of the collider's bounds; a point inside is returned unchanged.
         /// </summary>
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Physics.Intersect(this, ray.origin, ray.direction, 0f, maxDistance, out float distance, out Vector3 normal)) return false;
-            hitInfo = Physics.Hit(this, ray.origin, ray.direction, 0f, distance, normal);
-            return true;
-        }
 
         internal override void MarkDestroyed()
         {
@@ -165,52 +151,11 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 1 << 2;
-        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
-
         public static bool queriesHitTriggers { get; set; } = true;
-
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction) =>
-            Raycast(origin, direction, out _, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) =>
-            Raycast(origin, direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) =>
-            Raycast(origin, direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
             Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
@@ -229,56 +174,14 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool Raycast(Ray ray) =>
-            Raycast(ray.origin, ray.direction, out _, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Ray ray, float maxDistance) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>
         /// Every hit, in no particular order (here: collider creation order), as in Unity.
         /// </summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
-            RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) =>
-            RaycastAll(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) =>
-            RaycastAll(origin, direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static RaycastHit[] RaycastAll(Ray ray) =>
-            RaycastAll(ray.origin, ray.direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
 
         /// <summary>
         /// Fills results with up to results.Length hits (unordered) and returns how many.
@@ -286,26 +189,8 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Fill(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), results);
 
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) =>
-            RaycastNonAlloc(origin, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance) =>
-            RaycastNonAlloc(origin, direction, results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results) =>
-            RaycastNonAlloc(origin, direction, results, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
 
         /// <summary>
         /// Sweeps a sphere; each collider's bounds are grown by the radius and the hit point is
@@ -314,23 +199,8 @@ namespace UnityEngine
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
 
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) =>
-            SphereCastNonAlloc(origin, radius, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance) =>
-            SphereCastNonAlloc(origin, radius, direction, results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results) =>
-            SphereCastNonAlloc(origin, radius, direction, results, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Overlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
-            OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius) =>
-            OverlapSphere(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal);
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -339,12 +209,6 @@ namespace UnityEngine
             for (int index = 0; index < count; index++) results[index] = found[index];
             return count;
         }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) =>
-            OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results) =>
-            OverlapSphereNonAlloc(position, radius, results, AllLayers, QueryTriggerInteraction.UseGlobal);
 
         /// <summary>
         /// Enabled colliders on active objects whose layer is in the mask and whose trigger flag
@@ -422,29 +286,14 @@ namespace UnityEngine
     public struct LayerMask
     {
         /// <summary>
-        /// The fixed layer table: Unity's built-in layers at 0-5, then the game's layers.
+        /// The fixed layer table: the layers the callers name, at Unity's and the game's layer numbers.
         /// </summary>
         private static readonly string[] Names =
         {
-            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
-            "effect", "character", "character_net", "character_ghost", "hitbox", "piece", "piece_nonsolid", "static_solid",
-            "Default_small", "terrain", "vehicle", "viewblock", "ghost", "item", "character_noenv", "smoke",
-            "WaterVolume", "weapon", "blocker", "pathblock", "Hidden", "skybox", "", ""
+            "Default", "", "Ignore Raycast", "", "", "", "", "",
+            "", "character", "character_net", "character_ghost", "hitbox", "piece", "piece_nonsolid", "static_solid",
+            "Default_small", "terrain", "vehicle", "viewblock", "ghost", "item"
         };
-
-        private int m_Mask;
-
-        public int value
-        {
-            get => m_Mask;
-            set => m_Mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
 
         public static int NameToLayer(string layerName)
         {

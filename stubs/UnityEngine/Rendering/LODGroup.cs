@@ -1,16 +1,10 @@
-// Stand-ins for Unity's LODGroup and LOD: the levels and sizes kept as set.
+// Stand-ins for Unity's LODGroup and LOD: a group has no levels; its size and reference point are kept as set.
 namespace UnityEngine
 {
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public class LODGroup : Component
@@ -23,7 +17,5 @@ namespace UnityEngine
         public int lodCount => lods.Length;
 
         public LOD[] GetLODs() => (LOD[])lods.Clone();
-
-        public void SetLODs(LOD[] scriptingLODs) => lods = (LOD[])scriptingLODs.Clone();
     }
 }

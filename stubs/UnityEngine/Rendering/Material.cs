@@ -49,7 +49,6 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private static readonly int ColorId = Shader.PropertyToID("_Color");
         internal readonly ShaderPropertySheet Properties = new ShaderPropertySheet();
 
         public Material(Shader shader)
@@ -57,22 +56,8 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            renderQueue = source.renderQueue;
-            name = source.name;
-            Properties.CopyFrom(source.Properties);
-        }
-
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-
-        public Color color
-        {
-            get => GetColor(ColorId);
-            set => SetColor(ColorId, value);
-        }
 
         /// <summary>
         /// True for a property set on the material or declared by its shader.
@@ -86,29 +71,20 @@ namespace UnityEngine
         public float GetFloat(int nameID) => Properties.Floats.TryGetValue(nameID, out float value) ? value : 0f;
 
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Properties.Colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => Properties.Colors.TryGetValue(nameID, out Color value) ? value : default;
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => Properties.Vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => Properties.Vectors.TryGetValue(nameID, out Vector4 value) ? value : default;
 
         public void SetVectorArray(string name, Vector4[] values) =>
             Properties.VectorArrays[Shader.PropertyToID(name)] = (Vector4[])values.Clone();
-        public Vector4[] GetVectorArray(string name) =>
-            Properties.VectorArrays.TryGetValue(Shader.PropertyToID(name), out Vector4[] values) ? (Vector4[])values.Clone() : null;
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Properties.Textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => Properties.Textures.TryGetValue(nameID, out Texture value) ? value : null;
     }
 
     public sealed class MaterialPropertyBlock
@@ -119,16 +95,9 @@ namespace UnityEngine
 
         public void Clear() => Properties.Clear();
 
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Properties.Colors[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => Properties.Colors.TryGetValue(nameID, out Color value) ? value : default;
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
         public bool HasColor(int nameID) => Properties.Colors.ContainsKey(nameID);
-
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => Properties.Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Properties.Floats.TryGetValue(nameID, out float value) ? value : 0f;
     }
 }

@@ -43,30 +43,6 @@ namespace UnityEngine
             set => colorValues = value == null ? Array.Empty<Color>() : (Color[])value.Clone();
         }
 
-        public Vector2[] uv
-        {
-            get
-            {
-                Vector4[] channel = uvChannels[0] ?? Array.Empty<Vector4>();
-                Vector2[] result = new Vector2[channel.Length];
-                for (int i = 0; i < channel.Length; i++)
-                    result[i] = new Vector2(channel[i].x, channel[i].y);
-                return result;
-            }
-            set
-            {
-                if (value == null || value.Length == 0)
-                {
-                    uvChannels[0] = null;
-                    return;
-                }
-                Vector4[] channel = new Vector4[value.Length];
-                for (int i = 0; i < value.Length; i++)
-                    channel[i] = new Vector4(value[i].x, value[i].y, 0f, 0f);
-                uvChannels[0] = channel;
-            }
-        }
-
         /// <summary>
         /// All submeshes' indices one after another; setting it leaves a single submesh.
         /// </summary>
@@ -153,19 +129,6 @@ namespace UnityEngine
             normalValues = sums;
         }
 
-        public void Clear()
-        {
-            positions = Array.Empty<Vector3>();
-            normalValues = Array.Empty<Vector3>();
-            tangentValues = Array.Empty<Vector4>();
-            colorValues = Array.Empty<Color>();
-            for (int i = 0; i < uvChannels.Length; i++)
-                uvChannels[i] = null;
-            submeshes.Clear();
-            submeshes.Add(Array.Empty<int>());
-            bounds = default;
-        }
-
         // The raw buffer view: every present channel is its own Float32 stream, in the order
         // position, normal, tangent, colour, then the texture coordinates.
         public VertexAttributeDescriptor[] GetVertexAttributes()
@@ -187,7 +150,7 @@ namespace UnityEngine
             byte[] data = new byte[values.Length * dimension * 4];
             for (int vertex = 0; vertex < values.Length; vertex++)
                 Buffer.BlockCopy(values[vertex], 0, data, vertex * dimension * 4, dimension * 4);
-            return new GraphicsBuffer(data, values.Length, dimension * 4);
+            return new GraphicsBuffer(data, values.Length);
         }
 
         public GraphicsBuffer GetIndexBuffer()
@@ -197,12 +160,12 @@ namespace UnityEngine
             {
                 byte[] wide = new byte[all.Length * 4];
                 Buffer.BlockCopy(all, 0, wide, 0, wide.Length);
-                return new GraphicsBuffer(wide, all.Length, 4);
+                return new GraphicsBuffer(wide, all.Length);
             }
             byte[] narrow = new byte[all.Length * 2];
             for (int i = 0; i < all.Length; i++)
                 BitConverter.GetBytes((ushort)all[i]).CopyTo(narrow, i * 2);
-            return new GraphicsBuffer(narrow, all.Length, 2);
+            return new GraphicsBuffer(narrow, all.Length);
         }
 
         public SubMeshDescriptor GetSubMesh(int index)
@@ -233,21 +196,19 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A downloaded copy of a mesh buffer: count elements of stride bytes each.
+    /// A downloaded copy of a mesh buffer of count elements.
     /// </summary>
     public sealed class GraphicsBuffer : IDisposable
     {
         private readonly byte[] data;
 
-        internal GraphicsBuffer(byte[] data, int count, int stride)
+        internal GraphicsBuffer(byte[] data, int count)
         {
             this.data = data;
             this.count = count;
-            this.stride = stride;
         }
 
         public int count { get; }
-        public int stride { get; }
 
         public void GetData(Array destination) =>
             Buffer.BlockCopy(data, 0, destination, 0, Math.Min(data.Length, Buffer.ByteLength(destination)));

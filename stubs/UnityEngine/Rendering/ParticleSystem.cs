@@ -6,18 +6,13 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
         Custom = 2
     }
 
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5
+        Stretch = 1
     }
 
     public class ParticleSystem : Component
@@ -61,7 +56,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace
             {
                 get => system.simulationSpace;
-                set => system.simulationSpace = value;
             }
 
             public Transform customSimulationSpace

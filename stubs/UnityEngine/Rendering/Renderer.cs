@@ -7,12 +7,10 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] shared = new Material[0];
-        private readonly List<Material> instances = new List<Material>();
         // Stored blocks are private copies that are replaced, never changed in place, so a cloned
         // renderer cannot change the original's.
         private MaterialPropertyBlock wholeBlock;
         private List<MaterialPropertyBlock> slotBlocks = new List<MaterialPropertyBlock>();
-        private Bounds? assignedBounds;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -25,8 +23,6 @@ namespace UnityEngine
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
         public bool isPartOfStaticBatch { get; internal set; }
         internal int staticBatchIndex { get; set; }
-
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
 
@@ -43,48 +39,16 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Like Unity, the first read replaces each shared material with a copy owned by this
-        /// renderer, so changing it leaves other renderers alone.
-        /// </summary>
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < shared.Length; i++)
-                    if (shared[i] && !instances.Contains(shared[i]))
-                    {
-                        shared[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
-                        instances.Add(shared[i]);
-                    }
-                return (Material[])shared.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        public Material material
-        {
-            get
-            {
-                Material[] all = materials;
-                return all.Length > 0 ? all[0] : null;
-            }
-            set => sharedMaterial = value;
-        }
-
-        /// <summary>
-        /// The world box of the mesh's local bounds, or the box set on the renderer; a renderer
-        /// with neither gives an empty box at its position.
+        /// The world box of the mesh's local bounds; a renderer without a mesh gives an empty box
+        /// at its position.
         /// </summary>
         public Bounds bounds
         {
             get
             {
-                if (assignedBounds.HasValue)
-                    return assignedBounds.Value;
                 Mesh mesh = BoundsMesh;
                 return mesh ? ToWorld(mesh.bounds, localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
             }
-            set => assignedBounds = value;
         }
 
         internal virtual Mesh BoundsMesh => null;

@@ -5,7 +5,6 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
         ShadowsOnly = 3
     }
 
@@ -16,15 +15,7 @@ namespace UnityEngine.Rendering
         Tangent = 2,
         Color = 3,
         TexCoord0 = 4,
-        TexCoord1 = 5,
-        TexCoord2 = 6,
-        TexCoord3 = 7,
-        TexCoord4 = 8,
-        TexCoord5 = 9,
-        TexCoord6 = 10,
-        TexCoord7 = 11,
-        BlendWeight = 12,
-        BlendIndices = 13
+        TexCoord7 = 11
     }
 
     public enum VertexAttributeFormat
@@ -51,53 +42,28 @@ namespace UnityEngine.Rendering
 
     public enum BlendMode
     {
-        Zero = 0,
-        One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10
     }
 
     public enum CullMode
     {
-        Off = 0,
-        Front = 1,
-        Back = 2
+        Off = 0
     }
 
     public enum CompareFunction
     {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
-        Always = 8
+        LessEqual = 4
     }
 
     public enum LightProbeUsage
     {
-        Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     public enum ReflectionProbeUsage
     {
-        Off = 0,
-        BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
+        BlendProbes = 1
     }
 
     public enum CameraEvent
@@ -110,20 +76,13 @@ namespace UnityEngine.Rendering
     public enum BuiltinRenderTextureType
     {
         None = 0,
-        CurrentActive = 1,
         CameraTarget = 2,
-        Depth = 3,
-        DepthNormals = 4
+        Depth = 3
     }
 
     public enum GraphicsDeviceType
     {
-        Direct3D11 = 2,
-        Null = 4,
-        Metal = 16,
-        OpenGLCore = 17,
-        Direct3D12 = 18,
-        Vulkan = 21
+        Direct3D11 = 2
     }
 
     public struct VertexAttributeDescriptor
@@ -167,36 +126,27 @@ namespace UnityEngine
 {
     public enum MeshTopology
     {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
+        Triangles = 0
     }
 
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
         ARGBHalf = 2,
         Default = 7,
         DefaultHDR = 9,
-        ARGBFloat = 11,
-        RFloat = 14,
-        RHalf = 15
+        RFloat = 14
     }
 
     public enum RenderTextureReadWrite
     {
         Default = 0,
-        Linear = 1,
-        sRGB = 2
+        Linear = 1
     }
 
     public enum FilterMode
     {
         Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 }

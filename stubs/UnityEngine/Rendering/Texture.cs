@@ -32,15 +32,11 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
             this.format = format;
-            this.readWrite = readWrite;
         }
 
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        internal RenderTextureReadWrite readWrite { get; }
 
         public bool Create()
         {

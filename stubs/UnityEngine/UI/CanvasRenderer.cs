@@ -14,9 +14,6 @@ namespace UnityEngine
         public bool hasPopInstruction { get; set; }
         public bool hasRectClipping { get; private set; }
         public Vector2 clippingSoftness { get; set; }
-        internal Rect ClipRect { get; private set; }
-        internal Texture Texture { get; private set; }
-        internal Texture AlphaTexture { get; private set; }
 
         public int materialCount
         {
@@ -57,17 +54,17 @@ namespace UnityEngine
             popMaterials[index] = material;
         }
 
-        public void SetTexture(Texture texture) => Texture = texture;
+        public void SetTexture(Texture texture)
+        {
+        }
 
-        public void SetAlphaTexture(Texture texture) => AlphaTexture = texture;
+        public void SetAlphaTexture(Texture texture)
+        {
+        }
 
         public Color GetColor() => color;
 
         public void SetColor(Color color) => this.color = color;
-
-        public float GetAlpha() => color.a;
-
-        public void SetAlpha(float alpha) => color.a = alpha;
 
         /// <summary>
         /// The product of the alphas of the enabled CanvasGroups on this object and its ancestors.
@@ -87,7 +84,6 @@ namespace UnityEngine
         public void EnableRectClipping(Rect rect)
         {
             hasRectClipping = true;
-            ClipRect = rect;
         }
 
         public void DisableRectClipping() => hasRectClipping = false;

@@ -29,7 +29,6 @@ namespace UnityEngine
 
         public Vector2 anchorMax
         {
-            get => max;
             set
             {
                 SyncTree();
