@@ -119,70 +119,49 @@ namespace UnityEngine
 
     public struct Rect
     {
-        private float m_XMin;
-        private float m_YMin;
-        private float m_Width;
-        private float m_Height;
-
         public Rect(float x, float y, float width, float height)
         {
-            m_XMin = x;
-            m_YMin = y;
-            m_Width = width;
-            m_Height = height;
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
         }
 
         public Rect(Vector2 position, Vector2 size)
         {
-            m_XMin = position.x;
-            m_YMin = position.y;
-            m_Width = size.x;
-            m_Height = size.y;
+            x = position.x;
+            y = position.y;
+            width = size.x;
+            height = size.y;
         }
 
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
-        public float x
-        {
-            get => m_XMin;
-            set => m_XMin = value;
-        }
+        public float x { get; set; }
 
-        public float y
-        {
-            get => m_YMin;
-            set => m_YMin = value;
-        }
+        public float y { get; set; }
 
-        public float width
-        {
-            get => m_Width;
-            set => m_Width = value;
-        }
+        public float width { get; set; }
 
-        public float height
-        {
-            get => m_Height;
-            set => m_Height = value;
-        }
+        public float height { get; set; }
 
         public Vector2 size
         {
-            get => new Vector2(m_Width, m_Height);
+            get => new Vector2(width, height);
             set
             {
-                m_Width = value.x;
-                m_Height = value.y;
+                width = value.x;
+                height = value.y;
             }
         }
 
         public Vector2 center
         {
-            get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
+            get => new Vector2(x + width / 2f, y + height / 2f);
             set
             {
-                m_XMin = value.x - m_Width / 2f;
-                m_YMin = value.y - m_Height / 2f;
+                x = value.x - width / 2f;
+                y = value.y - height / 2f;
             }
         }
 
@@ -211,36 +190,36 @@ namespace UnityEngine
         /// </summary>
         public float xMin
         {
-            get => m_XMin;
+            get => x;
             set
             {
                 float oldMax = xMax;
-                m_XMin = value;
-                m_Width = oldMax - m_XMin;
+                x = value;
+                width = oldMax - x;
             }
         }
 
         public float yMin
         {
-            get => m_YMin;
+            get => y;
             set
             {
                 float oldMax = yMax;
-                m_YMin = value;
-                m_Height = oldMax - m_YMin;
+                y = value;
+                height = oldMax - y;
             }
         }
 
         public float xMax
         {
-            get => m_Width + m_XMin;
-            set => m_Width = value - m_XMin;
+            get => width + x;
+            set => width = value - x;
         }
 
         public float yMax
         {
-            get => m_Height + m_YMin;
-            set => m_Height = value - m_YMin;
+            get => height + y;
+            set => height = value - y;
         }
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;

@@ -13,34 +13,13 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        private Vector3 m_Point;
-        private Vector3 m_Normal;
-        private float m_Distance;
-        private Collider m_Collider;
+        public Vector3 point { get; set; }
 
-        public Vector3 point
-        {
-            get => m_Point;
-            set => m_Point = value;
-        }
+        public Vector3 normal { get; set; }
 
-        public Vector3 normal
-        {
-            get => m_Normal;
-            set => m_Normal = value;
-        }
+        public float distance { get; set; }
 
-        public float distance
-        {
-            get => m_Distance;
-            set => m_Distance = value;
-        }
-
-        public Collider collider
-        {
-            get => m_Collider;
-            internal set => m_Collider = value;
-        }
+        public Collider collider { get; internal set; }
     }
 
     public class Collider : Component
