@@ -1,6 +1,8 @@
-// The structural role a piece plays in a building, as CutawayMath.Kind classifies it by name.
 namespace IsometricView;
 
+/// <summary>
+/// The structural role a piece plays in a building, as CutawayMath.Kind classifies it by name.
+/// </summary>
 internal enum BuildingKind
 {
     Other,

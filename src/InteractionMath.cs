@@ -1,6 +1,8 @@
-// Facing, cursor-ray and fade arithmetic shared by the cursor controllers and the natural reveal.
 namespace IsometricView;
 
+/// <summary>
+/// Facing, cursor-ray and fade arithmetic shared by the cursor controllers and the natural reveal.
+/// </summary>
 internal static class InteractionMath
 {
     /// <summary>

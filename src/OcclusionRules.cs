@@ -1,6 +1,8 @@
-// Decides which nearby characters get their sight line to the camera traced for blockers.
 namespace IsometricView;
 
+/// <summary>
+/// Decides which nearby characters get their sight line to the camera traced for blockers.
+/// </summary>
 internal static class OcclusionRules
 {
     /// <summary>

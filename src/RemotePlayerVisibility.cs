@@ -1,6 +1,8 @@
-// Fades other players' nameplates with their distance from the local player.
 namespace IsometricView;
 
+/// <summary>
+/// Fades other players' nameplates with their distance from the local player.
+/// </summary>
 internal static class RemotePlayerVisibility
 {
     /// <summary>

@@ -1,6 +1,8 @@
-// Works out the screen crop the natural reveal renders its background into.
 namespace IsometricView;
 
+/// <summary>
+/// Works out the screen crop the natural reveal renders its background into.
+/// </summary>
 internal static class RevealMath
 {
     /// <summary>

@@ -1,8 +1,10 @@
-// The horizontal footprint of a floor or roof piece over a room, as a closed box in x and z.
 using System.Numerics;
 
 namespace IsometricView;
 
+/// <summary>
+/// The horizontal footprint of a floor or roof piece over a room, as a closed box in x and z.
+/// </summary>
 internal readonly struct RoomCover
 {
     internal readonly Vector2 Min;

@@ -1,11 +1,13 @@
-// The room around a point on one floor, found by filling the floor plan from that point until the
-// walls stop the fill or it runs past the search radius.
 using System;
 using System.Collections.Generic;
 using System.Numerics;
 
 namespace IsometricView;
 
+/// <summary>
+/// The room around a point on one floor, found by filling the floor plan from that point until the
+/// walls stop the fill or it runs past the search radius.
+/// </summary>
 internal sealed class RoomLayout
 {
     /// <summary>

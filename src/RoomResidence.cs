@@ -1,4 +1,3 @@
-// Remembers the room the player was found inside and tells when the player has left it.
 using System.Numerics;
 
 namespace IsometricView;
@@ -11,6 +10,9 @@ internal enum RoomDeparture
     Left
 }
 
+/// <summary>
+/// Remembers the room the player was found inside and tells when the player has left it.
+/// </summary>
 internal sealed class RoomResidence
 {
     /// <summary>

@@ -1,5 +1,3 @@
-// One wall of a room seen from above: a slab through Center, facing Normal, HalfWidth along the
-// wall and HalfDepth across it, with the kind of opening it holds.
 using System;
 using System.Numerics;
 
@@ -13,6 +11,10 @@ internal enum RoomOpening
     Window
 }
 
+/// <summary>
+/// One wall of a room seen from above: a slab through Center, facing Normal, HalfWidth along the
+/// wall and HalfDepth across it, with the kind of opening it holds.
+/// </summary>
 internal readonly struct RoomWall : IEquatable<RoomWall>
 {
     internal readonly Vector2 Center;

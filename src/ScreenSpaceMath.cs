@@ -1,6 +1,8 @@
-// Viewport conversion, on-screen and reach tests, and the stealth indicator's stacking offsets.
 namespace IsometricView;
 
+/// <summary>
+/// Viewport conversion, on-screen and reach tests, and the stealth indicator's stacking offsets.
+/// </summary>
 internal static class ScreenSpaceMath
 {
     /// <summary>

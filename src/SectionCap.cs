@@ -1,5 +1,3 @@
-// The cap that closes a mesh where a plane cuts it, triangulated from the edges the cut leaves on
-// the plane.
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -38,14 +36,14 @@ internal readonly struct CapVertex
 }
 
 /// <summary>
-/// Three vertices to a triangle, every triangle wound to face the normal, and one material per
-/// triangle.
+/// The cap that closes a mesh where a plane cuts it, triangulated from the edges the cut leaves on
+/// the plane: three vertices to a triangle, every triangle wound to face the normal, and one
+/// material per triangle.
 /// </summary>
 internal sealed class SectionCap
 {
     /// <summary>
-    /// Edge ends closer than 1 mm (the tolerance the hammer uses for a point on a surface) are one
-    /// point; shorter edges and thinner loops are dropped.
+    /// Edge ends closer than 1 mm are one point; shorter edges and thinner loops are dropped.
     /// </summary>
     private const float Weld = 0.001f;
 

@@ -1,9 +1,11 @@
-// Captures each item's state, applies an override, and puts the captured state back later.
 using System;
 using System.Collections.Generic;
 
 namespace IsometricView;
 
+/// <summary>
+/// Captures each item's state, applies an override, and puts the captured state back later.
+/// </summary>
 internal sealed class StateLease<TItem, TState>
 {
     private readonly Func<TItem, UnityEngine.Object> owner;

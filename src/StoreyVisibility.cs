@@ -1,4 +1,3 @@
-// Storey floors and the test that hides furnishings standing on a storey the cut removes.
 using System.Collections.Generic;
 using System.Numerics;
 
@@ -24,6 +23,9 @@ internal readonly struct StoreyFloor
     }
 }
 
+/// <summary>
+/// The test that hides furnishings standing on a storey the cut removes.
+/// </summary>
 internal static class StoreyVisibility
 {
     /// <summary>

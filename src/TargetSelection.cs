@@ -1,8 +1,10 @@
-// Holds the clicked target until a click on nothing, a failed validation or Clear drops it.
 using System;
 
 namespace IsometricView;
 
+/// <summary>
+/// Holds the clicked target until a click on nothing, a failed validation or Clear drops it.
+/// </summary>
 internal sealed class TargetSelection<T> where T : class
 {
     internal T Target { get; private set; }

@@ -1,9 +1,11 @@
-// Tells whether the pointer is over interactive interface, so world clicks leave it to the UI.
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace IsometricView;
 
+/// <summary>
+/// Tells whether the pointer is over interactive interface, so world clicks leave it to the UI.
+/// </summary>
 internal sealed class UiPointerHitTest
 {
     /// <summary>

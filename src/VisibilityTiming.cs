@@ -1,4 +1,3 @@
-// Measures the time spent in each visibility stage and summarises it periodically for the log.
 using System.Diagnostics;
 using System.Text;
 using UnityEngine;
@@ -15,6 +14,9 @@ internal enum VisibilityStage
     Restore
 }
 
+/// <summary>
+/// Measures the time spent in each visibility stage and summarises it periodically for the log.
+/// </summary>
 internal sealed class VisibilityTiming
 {
     /// <summary>
