@@ -12,7 +12,7 @@ namespace IsometricView;
 /// </summary>
 internal static class WiresAllyHud
 {
-    internal const string PluginId = "wire.valheim.allyhud";
+    internal const string PluginId = "fenlaren.valheim.enemyhudrework";
 
     internal static void Install(Harmony harmony)
     {

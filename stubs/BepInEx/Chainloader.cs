@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's chainloader: lists and starts plug-ins, each on its own GameObject, dependencies first.
+// Stand-in for BepInEx's chainloader: lists and starts plug-ins, each on its own GameObject, by GUID, dependencies first.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +12,8 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         /// <summary>
-        /// A type named by another's BepInDependency starts before it. Each plug-in is listed in
+        /// Plug-ins start in the order of their GUIDs (case-insensitive), a type named by another's
+        /// BepInDependency before it. Each plug-in is listed in
         /// PluginInfos before AddComponent runs its Awake, so it sees itself and those before it.
         /// </summary>
         public static void Load(params Type[] pluginTypes)
@@ -28,7 +29,7 @@ namespace BepInEx.Bootstrap
                 PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
                 new GameObject(metadata.Name).AddComponent(type);
             }
-            foreach (Type type in pluginTypes) Start(type);
+            foreach (Type type in byGuid.OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase).Select(pair => pair.Value)) Start(type);
         }
 
         public static void Reset()

@@ -1,10 +1,10 @@
-// Stand-in for Wire's ally HUD plug-in: a nameplate over every player, the local one included.
+// Stand-in for Wire's ally HUD plug-in, the HUD rework Plugin declares: a nameplate over every player, the local one included.
 using System.Runtime.CompilerServices;
 using BepInEx;
 
 namespace AllyHud
 {
-    [BepInPlugin("wire.valheim.allyhud", "Wire's Ally HUD", "1.0.0")]
+    [BepInPlugin("fenlaren.valheim.enemyhudrework", "Wire's Ally HUD", "1.0.0")]
     public class AllyHudPlugin : BaseUnityPlugin
     {
     }

@@ -28,7 +28,7 @@ internal sealed class Host : IDisposable
     internal InventoryGui Inventory;
 
     /// <summary>
-    /// A clean scene; the plug-in loads after the given other plug-ins unless load is false.
+    /// A clean scene; the plug-in is handed to the chainloader ahead of the given other plug-ins unless load is false.
     /// configText, when given, is the plug-in's .cfg file before it loads.
     /// </summary>
     internal Host(bool load = true, string configText = null, params Type[] otherPlugins)
@@ -70,7 +70,8 @@ internal sealed class Host : IDisposable
 
     internal void Load(params Type[] otherPlugins)
     {
-        List<Type> types = new(otherPlugins) { typeof(Plugin) };
+        List<Type> types = new() { typeof(Plugin) };
+        types.AddRange(otherPlugins);
         Chainloader.Load(types.ToArray());
     }
 
