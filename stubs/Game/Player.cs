@@ -49,11 +49,13 @@ public partial class Player : Humanoid
     /// <summary>
     /// The local player reads the keyboard and mouse: W/A/S/D move, mouse buttons 0/2/1 attack,
     /// secondary attack and block, Space jumps, LeftControl crouches, LeftShift runs, E uses the
-    /// hovered object (LeftShift for the alternative use).
+    /// hovered object (LeftShift for the alternative use). Every player is under a roof while a
+    /// piece stands over it.
     /// </summary>
     protected override void Update()
     {
         base.Update();
+        m_underRoof = Physics.Raycast(GetCenterPoint(), Vector3.up, out _, float.PositiveInfinity, LayerMask.GetMask("piece", "piece_nonsolid"));
         if (m_localPlayer != this) return;
         float dt = Time.deltaTime;
         Vector3 move = Vector3.zero;

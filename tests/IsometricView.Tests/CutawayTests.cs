@@ -9,12 +9,17 @@ namespace IsometricView.Tests;
 public class CutawayTests
 {
     [Fact]
-    public void BuildingAroundThePlayerLosesItsRoofAndCameraSideWallsDownToCappedCutsWhileRendering()
+    public void BuildingThePlayerWalksIntoLosesItsRoofAndCameraSideWallsDownToCappedCutsWhileRendering()
     {
         using Host host = new();
         Renderer[] house = House(host);
+        host.Player.transform.position = new Vector3(0f, 0f, -6f);
+        Assert.All(During(host, 10, house), state => Assert.Equal("On", state));
+        // Inside, only the roof over the player tells that there is a building to scan; the roof is
+        // probed at most once a second after the scan outside.
+        host.Player.transform.position = new Vector3(0f, .2f, 0f);
         // The south and west walls face the camera; they are cut at the floor (0.2) plus BuildingWallHeight and capped over their 4 x 0.2 footprint.
-        Assert.Equal(new[] { "On", "ShadowsOnly 1.20 0.80", "ShadowsOnly 1.20 0.80", "On", "On", "ShadowsOnly" }, During(host, 10, house));
+        Assert.Equal(new[] { "On", "ShadowsOnly 1.20 0.80", "ShadowsOnly 1.20 0.80", "On", "On", "ShadowsOnly" }, During(host, 60, house));
         Assert.All(house, part => Assert.Equal("On", State(part)));
     }
 
