@@ -215,6 +215,8 @@ internal sealed class NaturalOcclusionController
         {
             trees.Clear();
             trees.AddRange(Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.InstanceID));
+            // Renderer lists of roots that were inspected but not marked are dropped with each search.
+            foreach (Transform root in renderers.Keys.Where(root => !seen.ContainsKey(root)).ToList()) renderers.Remove(root);
             nextTrees = Time.unscaledTime + 1f;
         }
         // At least 30 m deep; a camera 20 m above the player gives 50 m.
@@ -366,6 +368,8 @@ internal sealed class NaturalOcclusionController
             maximumView = Vector2.Max(maximumView, v);
             nearest = Mathf.Min(nearest, v.z);
         }
+        // Bounds wholly behind the camera cover nothing.
+        if (float.IsPositiveInfinity(nearest)) return false;
         Vector3 p = camera.WorldToViewportPoint(player);
         // For example, a halo of 2 m gives a 1.2 m radius; the range is clamped to 0.35 to 2.2 m.
         float requestedRadius = Mathf.Clamp(haloMetres * 0.6f, 0.35f, 2.2f);

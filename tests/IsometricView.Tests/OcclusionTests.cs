@@ -12,15 +12,25 @@ public class OcclusionTests
     public void ObstaclesOnTheSightLineAreRevealedAndTheHoveredBushTintedOnlyWhileRendering()
     {
         using Host host = Scene(out Renderer crate, out Renderer tree, out Renderer bush);
+        Vector3 center = host.Player.GetCenterPoint(), camera = host.Camera.transform.position;
+        // A tree behind the camera, and one beside the sight line whose crown over the line is only shown once the tree has been inspected.
+        Renderer behind = Thing("Oak", camera + (camera - center).normalized * 6f, new Vector3(1.5f, 8f, 1.5f), typeof(TreeBase));
+        Renderer side = Thing("Birch", center + Vector3.Cross(Vector3.up, camera - center).normalized * 12f, Vector3.one, typeof(TreeBase));
+        Renderer crown = Thing("crown", center + (camera - center) * .2f, Vector3.one * 2f);
+        UnityEngine.Object.Destroy(crown.GetComponent<BoxCollider>());
+        crown.transform.SetParent(side.transform, true);
+        crown.gameObject.SetActive(false);
+        host.Frames(70);
+        crown.gameObject.SetActive(true);
         string crop = null, main = null;
-        CutawayTests.Render(host, 20, camera =>
+        CutawayTests.Render(host, 80, view =>
         {
-            string state = $"{crate.shadowCastingMode} {tree.forceRenderingOff} {Tint(bush)}";
-            if (camera == host.Camera) main = state; else crop = state;
+            string state = $"{crate.shadowCastingMode} {tree.forceRenderingOff} {behind.shadowCastingMode} {crown.shadowCastingMode} {Tint(bush)}";
+            if (view == host.Camera) main = state; else crop = state;
         });
-        // The reveal renders the background without the crate (shadows only) and the shadowless tree (off), and blends it in on the game camera.
-        Assert.Equal("ShadowsOnly True RGBA(0.500, 0.500, 0.500, 1.000)", crop);
-        Assert.Equal("On False RGBA(0.500, 0.500, 0.500, 1.000)", main);
+        // The reveal renders the background without the crate and the crown (shadows only) and the shadowless tree (off), but with the tree behind the camera, and blends it in on the game camera.
+        Assert.Equal("ShadowsOnly True On ShadowsOnly RGBA(0.500, 0.500, 0.500, 1.000)", crop);
+        Assert.Equal("On False On On RGBA(0.500, 0.500, 0.500, 1.000)", main);
         Assert.NotEmpty(host.Camera.GetCommandBuffers(CameraEvent.BeforeImageEffects).Single().Commands);
         Assert.Equal("On False none", $"{crate.shadowCastingMode} {tree.forceRenderingOff} {Tint(bush)}");
     }
