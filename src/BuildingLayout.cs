@@ -82,24 +82,24 @@ internal static class BuildingLayout {
     internal static bool FrontSupport(System.Numerics.Vector2 point, System.Numerics.Vector2 anchor,
                              System.Numerics.Vector2 camera,
                              System.Collections.Generic.IList<RoomWall> boundaries) {
-        float best = float.PositiveInfinity; bool seen = false;
+        float best = float.PositiveInfinity; bool nearestFront = false;
         // The nearest wall wins. Walls tied at the same squared distance are combined, so any of
         // them being in front is enough; a farther wall never overrides the nearest.
         foreach (var wall in boundaries) {
             var relative = point - wall.Center;
-            var alongLeaf = new System.Numerics.Vector2(-wall.Normal.Y, wall.Normal.X);
+            var tangent = new System.Numerics.Vector2(-wall.Normal.Y, wall.Normal.X);
             float normalGap = System.Numerics.Vector2.Dot(relative, wall.Normal);
             // This is the distance to a finite wall. Within HalfWidth along the wall only the
             // normal offset counts. With HalfWidth 1, a point 1.5 along adds 0.5.
-            float alongGap = System.Math.Max(0.0f, System.Math.Abs(System.Numerics.Vector2.Dot(relative, alongLeaf)) - wall.HalfWidth);
+            float alongGap = System.Math.Max(0.0f, System.Math.Abs(System.Numerics.Vector2.Dot(relative, tangent)) - wall.HalfWidth);
             float distance = normalGap * normalGap + alongGap * alongGap;
             // The point only selects the wall. Front or back is judged for the wall against the
             // anchor, not for the point.
             bool front = CutawayMath.Front(wall.Normal, wall.Center, anchor, camera, false);
-            if (distance < best - 1e-3f) { best = distance; seen = front; }
-            else if (System.Math.Abs(distance - best) <= 1e-3f) seen |= front;
+            if (distance < best - 1e-3f) { best = distance; nearestFront = front; }
+            else if (System.Math.Abs(distance - best) <= 1e-3f) nearestFront |= front;
         }
-        return float.IsPositiveInfinity(best) ? CutawayMath.FrontFrame(point, anchor, camera, false) : seen;
+        return float.IsPositiveInfinity(best) ? CutawayMath.FrontFrame(point, anchor, camera, false) : nearestFront;
     }
 
     // Splits the piece along its longer axis into runs that are cut where the front decision flips.
@@ -154,7 +154,7 @@ internal static class BuildingLayout {
         float low = alongX ? min.X : min.Y, high = alongX ? max.X : max.Y;
         var center = (min + max) * 0.5f;
         System.Numerics.Vector2 View(float t) => alongX ? new System.Numerics.Vector2(t, center.Y) : new System.Numerics.Vector2(center.X, t);
-        bool near(float t) => CutawayMath.CameraSide(View(t), player, camera, 0.15f);
+        bool Near(float t) => CutawayMath.CameraSide(View(t), player, camera, 0.15f);
         var sections = new System.Collections.Generic.List<SectionRun>();
         // When camera and player coincide, this direction is NaN. The test below then fails, and
         // the whole piece becomes one run that CameraSide reports as not near.
@@ -170,12 +170,12 @@ internal static class BuildingLayout {
             if (seam > low + 1e-4f && seam < high - 1e-4f) {
                 // Each half is classified at its midpoint rather than assumed from the seam's
                 // orientation.
-                sections.Add(new SectionRun(low, seam, near((low + seam) * 0.5f), alongX));
-                sections.Add(new SectionRun(seam, high, near((seam + high) * 0.5f), alongX));
+                sections.Add(new SectionRun(low, seam, Near((low + seam) * 0.5f), alongX));
+                sections.Add(new SectionRun(seam, high, Near((seam + high) * 0.5f), alongX));
                 return sections;
             }
         }
-        sections.Add(new SectionRun(low, high, near((low + high) * 0.5f), alongX));
+        sections.Add(new SectionRun(low, high, Near((low + high) * 0.5f), alongX));
         return sections;
     }
 
@@ -218,9 +218,9 @@ internal static class BuildingLayout {
             float bestDistance = float.PositiveInfinity;
             bool between = false;
             foreach (var wall in walls) {
-                float distance = ViewOcclusion.DistanceSquared(wall, point); bool open = ViewOcclusion.WallBetween(wall, player, camera);
-                if (distance < bestDistance - 1e-3f) { bestDistance = distance; between = open; }
-                else if (System.Math.Abs(distance - bestDistance) <= 1e-3f) between |= open;
+                float distance = ViewOcclusion.DistanceSquared(wall, point); bool wallBetween = ViewOcclusion.WallBetween(wall, player, camera);
+                if (distance < bestDistance - 1e-3f) { bestDistance = distance; between = wallBetween; }
+                else if (System.Math.Abs(distance - bestDistance) <= 1e-3f) between |= wallBetween;
             }
             return float.IsPositiveInfinity(bestDistance) ? CutawayMath.CameraSide(point, player, camera, 0.15f) : between;
         }

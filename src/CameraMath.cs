@@ -59,7 +59,7 @@ internal sealed class CameraTurn {
     float start, target, elapsed; bool moving; readonly System.Collections.Generic.Queue<int> turns = new System.Collections.Generic.Queue<int>();
     internal float Value { get; private set; }
     internal void Reset(float yaw) { Value = start = target = yaw; elapsed = 0.0f; moving = false; turns.Clear(); }
-    internal void Turn(int sign) { if (sign == 0) return; if (moving) turns.Enqueue(System.Math.Sign(sign)); else Start(System.Math.Sign(sign)); }
+    internal void Turn(int direction) { if (direction == 0) return; if (moving) turns.Enqueue(System.Math.Sign(direction)); else Start(System.Math.Sign(direction)); }
     void Start(int direction) { start = Value; target = start + direction * 90; elapsed = 0.0f; moving = true; }
     internal float Advance(float dt, float duration) {
         duration = System.Math.Max(0.01f, duration); dt = System.Math.Max(0.0f, dt);

@@ -50,8 +50,8 @@ internal sealed class CursorFacingController
         // The cursor ray meets a horizontal plane at the character's centre height. If it misses,
         // the camera's forward is used.
         Plane plane = new(Vector3.up, local.GetCenterPoint());
-        Vector3 target = plane.Raycast(ray, out float hit)
-            ? ray.GetPoint(hit)
+        Vector3 target = plane.Raycast(ray, out float distance)
+            ? ray.GetPoint(distance)
             : local.GetCenterPoint() + camera.transform.forward;
         Vector3 direction = target - local.GetCenterPoint();
         // Flattened so only yaw changes; a target within 0.01 of the centre keeps the current

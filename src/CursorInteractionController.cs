@@ -93,10 +93,10 @@ internal sealed class CursorInteractionController
         var player = Player.m_localPlayer;
         // Leaving the world pointer context drops any deferred click, so it cannot fire later.
         if (!plugin.CameraController.Active || !plugin.Guard.IsWorldPointerContext()) { clicks.Reset(); pendingTarget = null; pendingCollider = null; return; }
-        bool keepInventory = clicks.Pending && InventoryGui.instance && InventoryAnimator(InventoryGui.instance).GetBool("visible");
+        bool inventoryReopened = clicks.Pending && InventoryGui.instance && InventoryAnimator(InventoryGui.instance).GetBool("visible");
         // A deferred click fires only if the player is still within reach of the stored collider
         // and the pointer is still allowed, because time has passed since the press.
-        if (clicks.Complete(Time.unscaledTime, !plugin.Guard.IsModalUiOpen(), !plugin.Guard.IsWorldPointerAllowed(), keepInventory) && pendingTarget && pendingCollider && ScreenSpaceMath.InReach((pendingCollider.ClosestPoint(player.GetCenterPoint()) - player.GetCenterPoint()).sqrMagnitude) && plugin.Guard.IsWorldPointerAllowed()) InvokeNative(player, pendingTarget, pendingAlternate);
+        if (clicks.Complete(Time.unscaledTime, !plugin.Guard.IsModalUiOpen(), !plugin.Guard.IsWorldPointerAllowed(), inventoryReopened) && pendingTarget && pendingCollider && ScreenSpaceMath.InReach((pendingCollider.ClosestPoint(player.GetCenterPoint()) - player.GetCenterPoint()).sqrMagnitude) && plugin.Guard.IsWorldPointerAllowed()) InvokeNative(player, pendingTarget, pendingAlternate);
         if (!clicks.Pending) { pendingTarget = null; pendingCollider = null; }
         // Runs after the deferred click resolves, so a press in this tick can start a new one.
         ConsumeClick(plugin, player);
@@ -222,13 +222,13 @@ internal sealed class CursorInteractionController
 
     private void EnsureTooltip()
     {
-        var template = Hud.instance ? Hud.instance.m_hoverName : null;
+        var hoverName = Hud.instance ? Hud.instance.m_hoverName : null;
         // Rebuilt whenever the HUD's hover label instance changes.
-        if (tooltip && this.template == template) return;
+        if (tooltip && template == hoverName) return;
         if (tooltip) UnityEngine.Object.Destroy(tooltip.gameObject);
-        this.template = template; if (template == null) return;
-        canvas = template.GetComponentInParent<Canvas>()?.rootCanvas; if (!canvas) return;
-        tooltip = UnityEngine.Object.Instantiate(template, canvas.transform, false);
+        template = hoverName; if (hoverName == null) return;
+        canvas = hoverName.GetComponentInParent<Canvas>()?.rootCanvas; if (!canvas) return;
+        tooltip = UnityEngine.Object.Instantiate(hoverName, canvas.transform, false);
         var icon = tooltip.transform.Find("ChestItemFilter_HoverIcon");
         // Deactivated first because Destroy takes effect only at the end of the frame.
         if (icon) { icon.gameObject.SetActive(false); UnityEngine.Object.Destroy(icon.gameObject); }
@@ -241,7 +241,7 @@ internal sealed class CursorInteractionController
         tooltip.enabled = true; tooltip.alignment = TextAlignmentOptions.TopLeft; tooltip.enableAutoSizing = false;
         tooltip.overflowMode = TextOverflowModes.Overflow; tooltip.raycastTarget = false; tooltip.margin = Vector4.zero;
         var rect = tooltip.rectTransform; rect.anchorMin = rect.anchorMax = new(.5f, .5f); rect.pivot = new(0, 1);
-        rect.localRotation = Quaternion.identity; var canvasScale = canvas.transform.lossyScale; var sourceScale = template.transform.lossyScale;
+        rect.localRotation = Quaternion.identity; var canvasScale = canvas.transform.lossyScale; var sourceScale = hoverName.transform.lossyScale;
         // Reproduces the template's world scale now that the clone is parented to the root canvas.
         rect.localScale = new(sourceScale.x / Mathf.Max(.001f, canvasScale.x), sourceScale.y / Mathf.Max(.001f, canvasScale.y), 1);
         rect.sizeDelta = new(PresentationTokens.Current.tooltipWidth, PresentationTokens.Current.tooltipHeight);

@@ -79,17 +79,17 @@ internal sealed class MeshChannels
                         break;
                 }
             }
-            using var buffer2 = source.GetIndexBuffer();
+            using var indexBuffer = source.GetIndexBuffer();
             int[] shared;
             if (source.indexFormat == IndexFormat.UInt32)
             {
                 // The checked cast throws OverflowException for any index above int.MaxValue
                 // rather than wrapping to a negative value.
-                var shared32 = new uint[buffer2.count]; buffer2.GetData(shared32); shared = Array.ConvertAll(shared32, x => checked((int)x));
+                var shared32 = new uint[indexBuffer.count]; indexBuffer.GetData(shared32); shared = Array.ConvertAll(shared32, x => checked((int)x));
             }
             else
             {
-                var shared16 = new ushort[buffer2.count]; buffer2.GetData(shared16); shared = Array.ConvertAll(shared16, x => (int)x);
+                var shared16 = new ushort[indexBuffer.count]; indexBuffer.GetData(shared16); shared = Array.ConvertAll(shared16, x => (int)x);
             }
             data.Triangles = new int[source.subMeshCount][];
             for (var i = 0; i < source.subMeshCount; i++)
@@ -200,10 +200,10 @@ internal static class CutMeshBuilder
             var axis = section.AlongX ? 0 : 2;
             // Row 0 or 2 gives world X or Z. The two clips use opposite sides, so each piece is
             // bounded by From and To along that axis.
-            var lower = new Vector4(matrix[axis, 0], matrix[axis, 1], matrix[axis, 2], matrix[axis, 3] - section.From);
-            var piece = Clip(input, lower, false, true, convexOpen);
-            lower.w = matrix[axis, 3] - section.To;
-            piece = Clip(piece, lower, true, true, convexOpen);
+            var bound = new Vector4(matrix[axis, 0], matrix[axis, 1], matrix[axis, 2], matrix[axis, 3] - section.From);
+            var piece = Clip(input, bound, false, true, convexOpen);
+            bound.w = matrix[axis, 3] - section.To;
+            piece = Clip(piece, bound, true, true, convexOpen);
             // Front sections are also cut at the height plane.
             if (section.Front) piece = Clip(piece, new Vector4(matrix.m10, matrix.m11, matrix.m12, matrix.m13 - height), true, true, convexOpen);
             pieces.Add(piece);
@@ -258,9 +258,9 @@ internal static class CutMeshBuilder
                         clipped.Clear(); clipped.Add(new ClipPoint(ToN(input.Positions[ia]), System.Numerics.Vector3.UnitX, false)); clipped.Add(new ClipPoint(ToN(input.Positions[ib]), System.Numerics.Vector3.UnitY, false)); clipped.Add(new ClipPoint(ToN(input.Positions[ic]), System.Numerics.Vector3.UnitZ, false));
                     }
                     else if (face == DungeonFace.Hide) continue;
-                    else TriangleClip.Below(ToN(input.Positions[ia]), ToN(input.Positions[ib]), ToN(input.Positions[ic]), new System.Numerics.Vector4(plane.x, plane.y, plane.z, plane.w), below, clipped);
+                    else TriangleClip.Clip(ToN(input.Positions[ia]), ToN(input.Positions[ib]), ToN(input.Positions[ic]), new System.Numerics.Vector4(plane.x, plane.y, plane.z, plane.w), below, clipped);
                 }
-                else TriangleClip.Below(ToN(input.Positions[ia]), ToN(input.Positions[ib]), ToN(input.Positions[ic]), new System.Numerics.Vector4(plane.x, plane.y, plane.z, plane.w), below, clipped);
+                else TriangleClip.Clip(ToN(input.Positions[ia]), ToN(input.Positions[ib]), ToN(input.Positions[ic]), new System.Numerics.Vector4(plane.x, plane.y, plane.z, plane.w), below, clipped);
                 // Fewer than three points means the triangle was clipped away entirely.
                 if (clipped.Count < 3) continue;
                 if (attributes)
@@ -273,7 +273,7 @@ internal static class CutMeshBuilder
                         sectionEdges.Add(new SectionEdge(first.Position, second.Position, material));
                         sectionMeta.Add((ia, ib, ic, first, second));
                     }
-                var first2 = positions.Count;
+                var firstVertex = positions.Count;
                 foreach (var point in clipped)
                 {
                     var weights = point.Weights;
@@ -288,7 +288,7 @@ internal static class CutMeshBuilder
                 }
                 // The clipped polygon is fanned from its first point, so four points give two
                 // triangles.
-                for (var j = 1; j < clipped.Count - 1; j++) { triangles[material].Add(first2); triangles[material].Add(first2 + j); triangles[material].Add(first2 + j + 1); }
+                for (var j = 1; j < clipped.Count - 1; j++) { triangles[material].Add(firstVertex); triangles[material].Add(firstVertex + j); triangles[material].Add(firstVertex + j + 1); }
             }
         }
         if (attributes && sectionEdges.Count > 0)
@@ -301,18 +301,18 @@ internal static class CutMeshBuilder
             var tangentSeed = System.Numerics.Vector3.Normalize(System.Numerics.Vector3.Cross(Math.Abs(normal.Y) < .9f ? System.Numerics.Vector3.UnitY : System.Numerics.Vector3.UnitZ, normal));
             for (var i = 0; i < cap.Vertices.Count; i++)
             {
-                var capture = cap.Vertices[i];
-                var inherited = sectionMeta[capture.Edge];
+                var capVertex = cap.Vertices[i];
+                var inherited = sectionMeta[capVertex.Edge];
                 // The cap point inherits weights interpolated along its source edge. MapCap may
                 // then replace both the triangle and the weights.
-                var weights = System.Numerics.Vector3.Lerp(inherited.First.Weights, inherited.Second.Weights, capture.Along);
+                var weights = System.Numerics.Vector3.Lerp(inherited.First.Weights, inherited.Second.Weights, capVertex.Along);
                 var a = inherited.A; var b = inherited.B; var c = inherited.C;
                 var first = positions.Count; 
                 // Cap vertices are unindexed, three per cap triangle, so i / 3 selects the
                 // triangle's material.
                 var material = cap.Materials[i / 3];
-                MapCap(input, new Vector3(capture.Position.X, capture.Position.Y, capture.Position.Z), new Vector3(normal.X, normal.Y, normal.Z), material, ref a, ref b, ref c, ref weights);
-                positions.Add(new Vector3(capture.Position.X, capture.Position.Y, capture.Position.Z));
+                MapCap(input, new Vector3(capVertex.Position.X, capVertex.Position.Y, capVertex.Position.Z), new Vector3(normal.X, normal.Y, normal.Z), material, ref a, ref b, ref c, ref weights);
+                positions.Add(new Vector3(capVertex.Position.X, capVertex.Position.Y, capVertex.Position.Z));
                 if (input.Normals?.Length == input.Positions.Length) normals.Add(new Vector3(normal.X, normal.Y, normal.Z));
                 if (input.Tangents?.Length == input.Positions.Length) tangents.Add(new Vector4(tangentSeed.X, tangentSeed.Y, tangentSeed.Z, 1f));
                 if (input.Colors?.Length == input.Positions.Length) colors.Add(input.Colors[a] * weights.X + input.Colors[b] * weights.Y + input.Colors[c] * weights.Z);
@@ -371,12 +371,12 @@ internal static class CutMeshBuilder
             if (Mathf.Abs(determinant) < 1e-7f) continue;
             var v = (d20 * c11 - d21 * c01) / determinant;
             var w = (d21 * c00 - d20 * c01) / determinant;
-            var barycentric = 1f - v - w;
+            var u = 1f - v - w;
             // The 0.001 slack accepts points lying on an edge.
-            if (barycentric < -.001f || v < -.001f || w < -.001f) continue;
+            if (u < -.001f || v < -.001f || w < -.001f) continue;
             var distance = Mathf.Abs(Vector3.Dot(p0 - point, normal));
             if (distance >= best) continue;
-            best = distance; a = first; b = second; c = third; weights = new System.Numerics.Vector3(Mathf.Max(0, barycentric), Mathf.Max(0, v), Mathf.Max(0, w));
+            best = distance; a = first; b = second; c = third; weights = new System.Numerics.Vector3(Mathf.Max(0, u), Mathf.Max(0, v), Mathf.Max(0, w));
             // Renormalised after clamping, so (1.0005, -0.0005, 0) becomes (1, 0, 0).
             weights /= weights.X + weights.Y + weights.Z;
         }

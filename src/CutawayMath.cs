@@ -38,10 +38,10 @@ internal static class CutawayMath {
         kind == BuildingKind.Floor || kind == BuildingKind.Roof || kind == BuildingKind.Stair;
     internal static bool CameraSide(System.Numerics.Vector2 point, System.Numerics.Vector2 player, System.Numerics.Vector2 camera,
                                     float margin = 0.15f) {
-        var alignment = camera - player;
+        var toCamera = camera - player;
         // A camera directly above the player gives no side, so everything is false.
-        return alignment.LengthSquared() > 1e-4f &&
-               System.Numerics.Vector2.Dot(point - player, System.Numerics.Vector2.Normalize(alignment)) >= -margin;
+        return toCamera.LengthSquared() > 1e-4f &&
+               System.Numerics.Vector2.Dot(point - player, System.Numerics.Vector2.Normalize(toCamera)) >= -margin;
     }
     internal static bool FrontFrame(System.Numerics.Vector2 center, System.Numerics.Vector2 inside,
                                     System.Numerics.Vector2 cameraDirection, bool previous) =>

@@ -41,12 +41,12 @@ namespace IsometricView
             // With no ground, for example mid-jump, the previous root is kept so the cutaway does
             // not drop out.
             Transform target = ground ? FindRoot(ground.transform) : root;
-            bool room = target && target.GetComponent<Room>();
+            bool inRoom = target && target.GetComponent<Room>();
             bool moved = root != target;
             float searchRadius = config.RoomSearchRadius.Value;
             // Outside a Room, candidates are filtered by distance from origin, so walking more
             // than 3 units sideways forces a rebuild, throttled by the probe interval.
-            bool walkedLooseRoom = !room && HorizontalDistance(position, origin) > 3f;
+            bool walkedLooseRoom = !inRoom && HorizontalDistance(position, origin) > 3f;
             bool rebuild = moved || searchRadius != radius || (walkedLooseRoom && Time.unscaledTime >= nextProbe);
             if (rebuild)
             {
@@ -81,7 +81,7 @@ namespace IsometricView
             // nothing hidden or cut.
             hidden.Clear(); cuts.Clear();
             if (!root) return true;
-            Vector3 focus = room ? root.position : origin;
+            Vector3 focus = inRoom ? root.position : origin;
             Vector3 back = Quaternion.Euler(0f, yaw, 0f) * Vector3.back;
             Slice = new DungeonSlice(new System.Numerics.Vector2(focus.x, focus.z), new System.Numerics.Vector2(back.x, back.z), floor, hideRoof);
             foreach (MeshRenderer renderer in candidates)
@@ -90,7 +90,7 @@ namespace IsometricView
                 Bounds bounds = renderer.bounds;
                 // Pieces entirely below the cut plane are skipped. Outside a Room, anything whose
                 // nearest point is farther than radius from origin is also skipped.
-                if (bounds.max.y <= floor + lip || (!room && (bounds.ClosestPoint(origin) - origin).sqrMagnitude > radius * radius)) continue;
+                if (bounds.max.y <= floor + lip || (!inRoom && (bounds.ClosestPoint(origin) - origin).sqrMagnitude > radius * radius)) continue;
                 // Roof pieces starting at least 1.8 above the floor are hidden whole, and only
                 // when hideRoof is set. Lower roof pieces are cut like walls.
                 if (roof && bounds.min.y >= floor + 1.8f) { if (hideRoof) hidden.Add(renderer); }

@@ -40,19 +40,18 @@ sealed class IsometricFog {
     // A second call before Restore returns at once, so the saved fog values are never overwritten
     // with already thinned ones.
     if (applied) return;
-    // Here density is the scale factor; the field of the same name keeps the original fog density.
     float distance = Vector3.Distance(camera.transform.position, player.GetCenterPoint()),
-          density = Mathf.Lerp(NearDensity, FarDensity,
+          densityScale = Mathf.Lerp(NearDensity, FarDensity,
                                Mathf.InverseLerp(16f, 65f, distance));
-    this.density = RenderSettings.fogDensity;
+    density = RenderSettings.fogDensity;
     end = RenderSettings.fogEndDistance;
     applied = true;
     if (RenderSettings.fogMode == FogMode.Linear) {
       float start = RenderSettings.fogStartDistance;
       // Dividing the fog range by the factor pushes the end out: start 0, end 100 and a factor of
       // 0.16 give an end of 625.
-      RenderSettings.fogEndDistance = start + (end - start) / density;
-    } else RenderSettings.fogDensity = this.density * density;
+      RenderSettings.fogEndDistance = start + (end - start) / densityScale;
+    } else RenderSettings.fogDensity = density * densityScale;
     // The particle alpha scale falls from 0.12 near the player to 0.048 far away.
     ApplyParticles(Mathf.Lerp(ParticleAlpha, ParticleAlpha * 0.4f,
                               Mathf.InverseLerp(16f, 65f, distance)),

@@ -259,11 +259,11 @@ namespace IsometricView
             // A different player object starts bow tracking from scratch, so state from a previous
             // character is never carried over.
             if (bowPlayer != player) { bowPlayer = player; bowManaged = false; }
-            bool target = Guard.IsGameplayInputAllowed() && CameraController.Active && MouseAimController.IsRanged(weapon);
-            if (target) bowManaged = true;
+            bool aiming = Guard.IsGameplayInputAllowed() && CameraController.Active && MouseAimController.IsRanged(weapon);
+            if (aiming) bowManaged = true;
             if (!bowManaged) return;
             bool held = ZInput.GetMouseButton(0);
-            if (bowGate.Step(target, held))
+            if (bowGate.Step(aiming, held))
             {
                 // When the gate fires, the draw is cancelled: drawTime goes negative, the hold is
                 // cleared, and the weapon's draw animation flag is reset when one is named.
@@ -273,7 +273,7 @@ namespace IsometricView
             }
             // bowManaged stays set after aiming stops while the button is held. This lets the gate
             // see the release. The state is dropped only when neither is true.
-            if (!target && !held) bowManaged = false;
+            if (!aiming && !held) bowManaged = false;
         }
 
         private void OnDisable() { SuspendControl(); }

@@ -28,7 +28,7 @@ internal static class ProjectileAim
         var ammoAttack = ammo?.m_shared?.m_attack;
         bool useAmmo = ammoAttack != null &&
                        ammoAttack.m_attackProjectile != null,
-             drawVelocity = attack.m_bowDraw;
+             bowDraw = attack.m_bowDraw;
 
         GameObject projectilePrefab = useAmmo
             ? ammoAttack.m_attackProjectile
@@ -54,7 +54,7 @@ internal static class ProjectileAim
         // max speed.
         float curved = curve?.Evaluate(draw) ?? draw;
 
-        speed = drawVelocity
+        speed = bowDraw
             ? Mathf.Lerp(minSpeed, maxSpeed, curved)
             : maxSpeed;
     }

@@ -24,7 +24,7 @@ internal sealed class RainRoofCoverage
     private bool projectInterior;
     private float roomFloor, roomTop;
     private int frame = -1, budget;
-    private float heightBand, radiusSquared, now;
+    private float bandBase, radiusSquared, now;
     private long revision = -1;
 
     internal void Begin(
@@ -49,11 +49,11 @@ internal sealed class RainRoofCoverage
         // Probed columns stay cached until the 8 m band changes, room topology changes, or the
         // player moves 8 m (64 squared) from the fill point. Example: y 13 gives band 8.
         float nextBand = Mathf.Floor(playerPosition.y / HeightBand) * HeightBand;
-        if (nextBand == heightBand && revision == RoomTopology.Revision &&
+        if (nextBand == bandBase && revision == RoomTopology.Revision &&
             (playerPosition - cacheAnchor).sqrMagnitude < 64f) return;
 
         cacheAnchor = playerPosition;
-        heightBand = nextBand;
+        bandBase = nextBand;
         revision = RoomTopology.Revision;
         columns.Clear();
     }
@@ -63,8 +63,8 @@ internal sealed class RainRoofCoverage
         var offset = particle - playerPosition;
         // Counts only particles from one band below to two above; for band 8 that is y 0 to 24.
         if (offset.x * offset.x + offset.z * offset.z > radiusSquared ||
-            particle.y < heightBand - HeightBand ||
-            particle.y > heightBand + 2f * HeightBand) return false;
+            particle.y < bandBase - HeightBand ||
+            particle.y > bandBase + 2f * HeightBand) return false;
 
         var cell = new Vector2Int(Mathf.FloorToInt(particle.x / CellSize),
             Mathf.FloorToInt(particle.z / CellSize));
@@ -125,7 +125,7 @@ internal sealed class RainRoofCoverage
         // Starts 32 m above the band and casts 40 m down, ending at the lowest height Covers
         // accepts.
         var start = new Vector3((cell.x + .5f) * CellSize,
-            heightBand + 4f * HeightBand, (cell.y + .5f) * CellSize);
+            bandBase + 4f * HeightBand, (cell.y + .5f) * CellSize);
         int count = Physics.RaycastNonAlloc(start, Vector3.down, hits,
             5f * HeightBand, RoofMask, QueryTriggerInteraction.Ignore);
         // A full buffer may have dropped hits, so the query is repeated without a limit.

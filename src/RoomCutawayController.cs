@@ -173,7 +173,7 @@ internal sealed class RoomCutawayController
         }
         var underRoof = UnderRoof(player) || player.InShelter();
         var standingAt = new Vector2(player.transform.position.x, player.transform.position.z);
-        var radius = searchRadius != config.RoomSearchRadius.Value || BuildingMode != config.BuildingCutaway.Value;
+        var settingsChanged = searchRadius != config.RoomSearchRadius.Value || BuildingMode != config.BuildingCutaway.Value;
         // A topology change is acted on only after 0.3 s without further changes, so a burst of
         // placements causes one rescan.
         var changed = revision != RoomTopology.Revision && Time.unscaledTime >= RoomTopology.LastChange + 0.3f;
@@ -182,25 +182,25 @@ internal sealed class RoomCutawayController
         var withinBuilding = BuildingMode
             ? walkedPiece && building.Contains(walkedPiece) || InBuilding(standingAt)
             : room.Contains(standingAt);
-        var leftStairs = Inside
+        var departure = Inside
             ? residence.Check(withinBuilding, standing, Level.OnStairs, Level.Floor, Time.unscaledDeltaTime)
             : RoomDeparture.Roofed;
-        var departed = leftStairs != RoomDeparture.Roofed;
+        var departed = departure != RoomDeparture.Roofed;
         // While outside, being under a roof is evidence of a ceiling; it is rechecked at most once a
         // second, and only after the player has moved half a metre or newly came under a roof.
         var roofed = !Inside && underRoof && Time.unscaledTime >= nextProbe &&
                      (!roofEvidence || (player.transform.position - scanned).sqrMagnitude >= 0.25f);
         // A rescan never starts mid-air or on stairs; it waits until the player stands on a level
         // floor.
-        if (standing && !Level.OnStairs && (radius || changed || departed || roofed))
+        if (standing && !Level.OnStairs && (settingsChanged || changed || departed || roofed))
         {
             searchRadius = config.RoomSearchRadius.Value;
             BuildingMode = config.BuildingCutaway.Value;
             Plugin.Instance?.LogVisibility("Room refresh: " +
-                (radius ? "settings/mode" : changed ? "placed/removed module" : leftStairs != RoomDeparture.Roofed ? leftStairs.ToString() : "entry"));
+                (settingsChanged ? "settings/mode" : changed ? "placed/removed module" : departure != RoomDeparture.Roofed ? departure.ToString() : "entry"));
             // A storey change with an existing scan only re-resolves the floor from the pieces
             // already collected. A settings or topology change always rescans.
-            if (leftStairs == RoomDeparture.Floor && !radius && !changed && infos.Count > 0) ResolveFloor(player);
+            if (departure == RoomDeparture.Floor && !settingsChanged && !changed && infos.Count > 0) ResolveFloor(player);
             else Scan(player, searchRadius);
             scanned = player.transform.position;
             nextProbe = Time.unscaledTime + 1f;
@@ -254,16 +254,16 @@ internal sealed class RoomCutawayController
             // The origin moves 0.08 m toward the camera and the length shrinks by the same amount,
             // so the ray still ends at the camera.
             var origin = aim + ray.normalized * .08f;
-            var interiorCount = Physics.RaycastNonAlloc(origin, ray.normalized, foregroundHits,
+            var hitCount = Physics.RaycastNonAlloc(origin, ray.normalized, foregroundHits,
                 Mathf.Max(0f, ray.magnitude - .08f), PieceMask, QueryTriggerInteraction.Ignore);
-            if (interiorCount == foregroundHits.Length)
+            if (hitCount == foregroundHits.Length)
             {
                 // A full buffer may have dropped hits, so fall back to the allocating query.
                 foreach (var overflow in Physics.RaycastAll(origin, ray.normalized, Mathf.Max(0f, ray.magnitude - .08f), PieceMask, QueryTriggerInteraction.Ignore))
                     SeeForeground(overflow);
                 continue;
             }
-            for (var i = 0; i < interiorCount; i++) SeeForeground(foregroundHits[i]);
+            for (var i = 0; i < hitCount; i++) SeeForeground(foregroundHits[i]);
         }
         // A wall that no longer crosses either camera ray expires after half a second, so brief
         // misses are still held.
@@ -292,8 +292,8 @@ internal sealed class RoomCutawayController
             walking.Contains(piece.transform)) return;
         var kind = KindOf(piece);
         // A wall counts only when it actually lies between the focus and the camera.
-        if (kind == BuildingKind.Wall && infoByPiece.TryGetValue(piece, out var adjacentWall) &&
-            !ViewOcclusion.WallBetween(adjacentWall.Wall, new Vector2(Focus.x, Focus.z), viewPosition)) return;
+        if (kind == BuildingKind.Wall && infoByPiece.TryGetValue(piece, out var wallInfo) &&
+            !ViewOcclusion.WallBetween(wallInfo.Wall, new Vector2(Focus.x, Focus.z), viewPosition)) return;
         // Only hits on the camera side of the focus count.
         if (!CutawayMath.CameraSide(new(hit.point.x, hit.point.z), new(Focus.x, Focus.z), viewPosition, .15f)) return;
         // A crossed floor belongs to the storey cut, not to the foreground; only walls and frames count.
@@ -490,9 +490,9 @@ internal sealed class RoomCutawayController
         Generation++;
         pieces.Clear(); infos.Clear(); contents.Clear(); infoByPiece.Clear(); walls.Clear(); covers.Clear(); kinds.Clear(); doors.Clear(); rendererPieces.Clear();
         // Building mode searches twice the radius; a radius of 20 collects pieces within 40.
-        var allPieces = BuildingMode ? radius * 2f : radius;
+        var scanRadius = BuildingMode ? radius * 2f : radius;
         // Sort by instance id so that discovery runs in a stable order.
-        Piece.GetAllPiecesInRadius(player.transform.position, allPieces, pieces);
+        Piece.GetAllPiecesInRadius(player.transform.position, scanRadius, pieces);
         pieces.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
         var floor = Level.Floor;
         foreach (var piece in pieces)
@@ -556,7 +556,7 @@ internal sealed class RoomCutawayController
         watchedPieces.Clear();
         watchedPieces.AddRange(building);
         foreach (var info in contents) watchedPieces.Add(info.Piece);
-        RoomTopology.Watch(player.transform.position, allPieces + 2f, watchedPieces);
+        RoomTopology.Watch(player.transform.position, scanRadius + 2f, watchedPieces);
         // Resolving last lets Inside use the building just found.
         ResolveFloor(player);
     }

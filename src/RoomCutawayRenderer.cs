@@ -283,7 +283,7 @@ namespace IsometricView
                     {
                         Bounds nativeBounds = candidate.bounds;
                         Bounds nativeWorld = new Bounds();
-                        bool started = true;
+                        bool first = true;
                         Matrix4x4 nativeMatrix = source.transform.localToWorldMatrix;
                         for (int corner = 0; corner < 8; corner++)
                         {
@@ -291,10 +291,10 @@ namespace IsometricView
                             // giving all eight box corners.
                             Vector3 point = nativeBounds.center + Vector3.Scale(nativeBounds.extents, new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f));
                             Vector3 transformed = nativeMatrix.MultiplyPoint3x4(point);
-                            if (started)
+                            if (first)
                             {
                                 nativeWorld = new Bounds(transformed, Vector3.zero);
-                                started = false;
+                                first = false;
                             }
                             else
                             {

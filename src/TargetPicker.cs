@@ -50,8 +50,8 @@ internal static class TargetPicker {
 
   private static bool ClearSight(Vector3 point, Character target, Player player, IsometricCameraController controller) {
     var camera = controller.Camera;
-    var screen = camera.WorldToViewportPoint(point);
-    var ray = camera.ViewportPointToRay(screen);
+    var viewport = camera.WorldToViewportPoint(point);
+    var ray = camera.ViewportPointToRay(viewport);
     // The ray stops at the point, so colliders beyond the target are ignored.
     var distance = Vector3.Distance(ray.origin, point);
     var count = Physics.RaycastNonAlloc(ray, Hits, distance, Mask, QueryTriggerInteraction.Ignore);

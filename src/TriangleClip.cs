@@ -11,7 +11,7 @@ internal static class TriangleClip
     /// order. below keeps the side where the signed distance is &lt;= 0, otherwise &gt;= 0. result
     /// is cleared first.
     /// </summary>
-    internal static void Below(
+    internal static void Clip(
         Vector3 a,
         Vector3 b,
         Vector3 c,

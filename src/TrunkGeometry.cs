@@ -27,24 +27,24 @@ internal sealed class TrunkGeometry : IDisposable {
     try {
       var channels = MeshChannels.ForRenderer(filter.sharedMesh, source);
       var localToTree = tree.worldToLocalMatrix * source.localToWorldMatrix;
-      var submeshes = new List<int>();
+      var kept = new List<int>();
       var triangles = new List<int[]>();
       // For a 20 m tall source, 20 × 0.085 gives 1.7, clamped to 0.6–2. Under a tree x-scale of 2
       // this becomes 0.85 tree-local units.
       var radius = Mathf.Clamp(source.bounds.size.y * 0.085f, 0.6f, 2f) / Mathf.Max(0.01f, Mathf.Abs(tree.lossyScale.x));
       foreach (var original in channels.Triangles) {
-        submeshes.Clear();
+        kept.Clear();
         for (var j = 0; j < original.Length; j += 3) {
           var a = localToTree.MultiplyPoint3x4(channels.Positions[original[j]]);
           var b = localToTree.MultiplyPoint3x4(channels.Positions[original[j + 1]]);
           var c = localToTree.MultiplyPoint3x4(channels.Positions[original[j + 2]]);
           if (Mathf.Min(a.y, b.y, c.y) <= 8f && Inside(a, radius) && Inside(b, radius) && Inside(c, radius)) {
-            submeshes.Add(original[j]); submeshes.Add(original[j + 1]); submeshes.Add(original[j + 2]);
+            kept.Add(original[j]); kept.Add(original[j + 1]); kept.Add(original[j + 2]);
           }
         }
         // Every submesh gets an entry, even an empty one, so submesh indices keep matching the
         // source materials.
-        triangles.Add(submeshes.ToArray());
+        triangles.Add(kept.ToArray());
       }
       if (!triangles.Exists(value => value.Length != 0)) {return;}
       // The full vertex array is kept so original indices stay valid, and UInt32 allows more than
