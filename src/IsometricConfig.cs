@@ -36,7 +36,7 @@ internal sealed class IsometricConfig
             new ConfigDescription("Follow point height above the player's feet in metres.", new AcceptableValueRange<float>(0f, 5f)));
         // 35.26439 degrees is the angle whose tangent is 1/sqrt(2), which gives three equally
         // foreshortened axes.
-        CameraPitch = config.Bind("Camera", nameof(CameraPitch), 35.26439f,
+        CameraPitch = config.Bind("Camera", nameof(CameraPitch), CameraMath.IsometricPitch,
             new ConfigDescription("Downward view angle in degrees. The default gives equal isometric axes.", new AcceptableValueRange<float>(25f, 75f)));
         CameraFollowSmoothness = config.Bind("Camera", nameof(CameraFollowSmoothness), 8f,
             new ConfigDescription("Follow responsiveness per second; larger values follow faster.", new AcceptableValueRange<float>(1f, 30f)));
@@ -64,7 +64,7 @@ internal sealed class IsometricConfig
         // would be reset every frame.
         KeepFinite(BuildingWallHeight, 1f); KeepFinite(HaloFeather, .65f); KeepFinite(WallCutHeight, .5f);
         KeepFinite(RoomSearchRadius, 16f); KeepFinite(OcclusionRadius, 3.5f); KeepFinite(CameraDistance, 14f);
-        KeepFinite(CameraHeight, 1.5f); KeepFinite(CameraPitch, 35.26439f); KeepFinite(CameraFollowSmoothness, 8f);
+        KeepFinite(CameraHeight, 1.5f); KeepFinite(CameraPitch, CameraMath.IsometricPitch); KeepFinite(CameraFollowSmoothness, 8f);
         KeepFinite(CameraZoomSensitivity, 3f); KeepFinite(Fov, 15f);
     }
 

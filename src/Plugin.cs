@@ -109,7 +109,7 @@ namespace IsometricView
                 // last.
                 available = true;
                 Camera.onPreCull += Present;
-                Logger.LogInfo("IsometricView 0.2.0: local camera/input hooks installed. Camera defaults require in-game validation.");
+                Logger.LogInfo("IsometricView " + PluginVersion + ": local camera/input hooks installed. Camera defaults require in-game validation.");
             }
             catch (Exception exception) { Fail(exception); }
         }
@@ -215,7 +215,7 @@ namespace IsometricView
             }
         }
 
-        private void InspectPatches(MethodBase target, System.Collections.Generic.IEnumerable<Patch> patches, string kind, HashSet<string> blocked)
+        private void InspectPatches(MethodBase target, IEnumerable<Patch> patches, string kind, HashSet<string> blocked)
         {
             foreach (Patch patch in patches)
             {
