@@ -51,15 +51,13 @@ internal sealed class BowTrajectoryPreview
         }
         Attack attack = weapon.m_shared.m_attack;
         ItemDrop.ItemData ammo = player.GetAmmoItem();
-        Projectile projectile;
-        float strength;
         ProjectileAim.Parameters(
             player,
             attack,
             ammo,
             player.GetAttackDrawPercentage(),
-            out projectile,
-            out strength);
+            out Projectile projectile,
+            out float strength);
         if (!projectile)
         {
             Hide();

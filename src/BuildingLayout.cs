@@ -75,7 +75,7 @@ internal static class BuildingLayout {
     /// Cells are 2 m wide. Floor rather than truncation puts -0.1 in cell -1, not in cell 0 with
     /// 0.1.
     /// </summary>
-    static int Bin(float value) => (int)System.Math.Floor((double)(value / 2.0f));
+    static int Bin(float value) => (int)System.Math.Floor(value / 2.0f);
 
     // Whether a point counts as in front, judged by the nearest boundary wall. Without any
     // boundary the point's own direction from the anchor decides.
@@ -123,8 +123,7 @@ internal static class BuildingLayout {
             float at = low + (high - low) * i / steps;
             // After a flip, current holds the new state, so each later flip is measured against
             // the run in progress.
-            bool differsFromStart = Front(at) != current;
-            if (differsFromStart) {
+            if (Front(at) != current) {
                 // Bisect only where the decision flips between two samples.
                 float lo = previous, hi = at;
                 for (int iteration = 0; iteration < 20; iteration++) {
@@ -230,8 +229,7 @@ internal static class BuildingLayout {
         int steps = System.Math.Max(1, System.Math.Min(128, (int)System.Math.Ceiling((high - low) / 0.125f)));
         for (int i = 1; i <= steps; i++) {
             float at = low + (high - low) * i / steps;
-            bool differsFromStart = Split(at) != current;
-            if (differsFromStart) {
+            if (Split(at) != current) {
                 float lo = previous, hi = at;
                 for (int iteration = 0; iteration < 18; iteration++) {
                     float midpoint = (lo + hi) * 0.5f;

@@ -33,7 +33,7 @@ internal static class CameraMath {
         // hero is the half-height framed at the native lens. For framing 20 and native 60 it is
         // 11.55, and at 30 m the field of view becomes 2 * atan(11.55 / 30), about 42.1.
         double hero = framingDistance * System.Math.Tan(nativeFov * System.Math.PI / 360.0);
-        return ((float)30.0, (float)(System.Math.Atan(hero / 30.0) * 360.0 / System.Math.PI));
+        return (30.0f, (float)(System.Math.Atan(hero / 30.0) * 360.0 / System.Math.PI));
     }
     /// <summary>
     /// Wheel input is clamped to ±1, and positive moves closer. The result stays within 3 to 30 m.

@@ -24,16 +24,16 @@ internal static class CursorTranspilers
         int replacedCameraReads = 0, replacedCasts = 0;
         for (int i = 2; i < code.Count; ++i)
         {
-            if (!(code[i - 2].operand is MethodInfo call) || call.DeclaringType != typeof(GameCamera) || call.Name != "get_instance") continue;
-            if (!(code[i - 1].operand is MethodInfo accessor) || accessor.Name != "get_transform") continue;
-            if (!(code[i].operand is MethodInfo property) || property.DeclaringType != typeof(Transform) || (property.Name != "get_position" && property.Name != "get_forward")) continue;
+            if (code[i - 2].operand is not MethodInfo call || call.DeclaringType != typeof(GameCamera) || call.Name != "get_instance") continue;
+            if (code[i - 1].operand is not MethodInfo accessor || accessor.Name != "get_transform") continue;
+            if (code[i].operand is not MethodInfo property || property.DeclaringType != typeof(Transform) || (property.Name != "get_position" && property.Name != "get_forward")) continue;
             code[i].opcode = OpCodes.Ldarg_0; code[i].operand = null;
             code.Insert(++i, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(NativeCursorRays), property.Name == "get_position" ? nameof(NativeCursorRays.Origin) : nameof(NativeCursorRays.Forward))));
             ++replacedCameraReads;
         }
         for (int i = 0; i < code.Count; ++i)
         {
-            if (!(code[i].operand is MethodInfo raycast) || raycast.DeclaringType != typeof(Physics) || raycast.Name != "Raycast") continue;
+            if (code[i].operand is not MethodInfo raycast || raycast.DeclaringType != typeof(Physics) || raycast.Name != "Raycast") continue;
             // Only the five-parameter overload taking origin, direction and an out hit qualifies.
             var parameters = raycast.GetParameters(); if (parameters.Length != 5 || parameters[0].ParameterType != typeof(Vector3) || parameters[1].ParameterType != typeof(Vector3) || !parameters[2].ParameterType.IsByRef) continue;
             // ldarg_0 adds this as a final argument, so the replacement receives the five

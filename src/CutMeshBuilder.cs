@@ -163,7 +163,7 @@ internal sealed class MeshChannels
         VertexAttributeFormat.UNorm16 => BitConverter.ToUInt16(data, offset) / 65535f,
         VertexAttributeFormat.SNorm16 => Math.Max(-1f, BitConverter.ToInt16(data, offset) / 32767f),
         VertexAttributeFormat.UInt8 => data[offset],
-        VertexAttributeFormat.SInt8 => unchecked((sbyte)data[offset]),
+        VertexAttributeFormat.SInt8 => (sbyte)data[offset],
         VertexAttributeFormat.UInt16 => BitConverter.ToUInt16(data, offset),
         VertexAttributeFormat.SInt16 => BitConverter.ToInt16(data, offset),
         VertexAttributeFormat.UInt32 => BitConverter.ToUInt32(data, offset),
@@ -316,8 +316,8 @@ internal static class CutMeshBuilder
                 if (input.Normals?.Length == input.Positions.Length) normals.Add(new Vector3(normal.X, normal.Y, normal.Z));
                 if (input.Tangents?.Length == input.Positions.Length) tangents.Add(new Vector4(tangentSeed.X, tangentSeed.Y, tangentSeed.Z, 1f));
                 if (input.Colors?.Length == input.Positions.Length) colors.Add(input.Colors[a] * weights.X + input.Colors[b] * weights.Y + input.Colors[c] * weights.Z);
-                for (var channel = 0; channel < 8; channel++) if (input.Uv[channel]?.Length == input.Positions.Length) { var value = input.Uv[channel][a] * weights.X + input.Uv[channel][b] * weights.Y + input.Uv[channel][c] * weights.Z; uv[channel].Add(value); }
-                triangles[cap.Materials[i / 3]].Add(first);
+                for (var channel = 0; channel < 8; channel++) if (input.Uv[channel]?.Length == input.Positions.Length) uv[channel].Add(input.Uv[channel][a] * weights.X + input.Uv[channel][b] * weights.Y + input.Uv[channel][c] * weights.Z);
+                triangles[material].Add(first);
             }
         }
         // Empty lists become empty arrays, never null.

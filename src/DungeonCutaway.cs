@@ -133,7 +133,7 @@ namespace IsometricView
                 backedByCollider |= collider && collider.enabled && !collider.isTrigger;
                 if (node == root) break;
                 string name = node.name;
-                BuildingKind kind = CutawayMath.Kind(name, false, false, false);
+                BuildingKind kind = CutawayMath.Kind(name);
                 if (kind == BuildingKind.Stair) return false;
                 bool nodeRoof = kind == BuildingKind.Roof || name.IndexOf("ceiling", StringComparison.OrdinalIgnoreCase) >= 0;
                 roof |= nodeRoof;

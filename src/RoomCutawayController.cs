@@ -23,9 +23,9 @@ internal sealed class RoomCutawayController
     internal int Generation { get; private set; }
     internal int SnapshotCount { get; private set; }
     internal int LocalChangeCount { get; private set; }
-    internal readonly HashSet<UnityEngine.Renderer> Hidden = [];
-    internal readonly Dictionary<UnityEngine.Renderer, float> Cuts = [];
-    internal readonly Dictionary<UnityEngine.Renderer, List<SectionRun>> Sections = [];
+    internal readonly HashSet<Renderer> Hidden = [];
+    internal readonly Dictionary<Renderer, float> Cuts = [];
+    internal readonly Dictionary<Renderer, List<SectionRun>> Sections = [];
     internal readonly HashSet<Transform> Protected = [];
     internal readonly FloorTracker Level = new();
     /// <summary>
@@ -602,7 +602,6 @@ internal sealed class RoomCutawayController
         var floor = Level.Floor;
         // Walls and covers are rebuilt for this floor; the foreground and cached support planes
         // start clean.
-        var searchRadius = this.searchRadius;
         walls.Clear(); covers.Clear();
         foreground.Clear(); foregroundSeen.Clear();
         // Support planes depend on the walls of the current floor, so they are rebuilt lazily

@@ -83,7 +83,7 @@ namespace IsometricView
                 ordered.AddRange(room.Cuts.Keys);
                 // Sorting by instance id makes the activation order independent of dictionary
                 // order.
-                ordered.Sort(delegate (Renderer a, Renderer b) { return a.GetInstanceID().CompareTo(b.GetInstanceID()); });
+                ordered.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
                 foreach (Renderer renderer in ordered)
                 {
                     if (!renderer)
@@ -94,8 +94,7 @@ namespace IsometricView
                     float height = room.Cuts[renderer];
                     Mesh native = renderer.GetComponent<MeshFilter>()?.sharedMesh;
                     Lower entry = null;
-                    List<Lower> entries;
-                    if (cache.TryGetValue(renderer, out entries))
+                    if (cache.TryGetValue(renderer, out List<Lower> entries))
                     {
                         foreach (Lower candidate in entries)
                         {
@@ -125,7 +124,7 @@ namespace IsometricView
                     // sort by squared distance from their bounds to the focus.
                     priority[candidate.Renderer] = room.IsForeground(candidate.Renderer) ? -1f : (candidate.Renderer.bounds.ClosestPoint(room.Focus) - room.Focus).sqrMagnitude;
                 }
-                pending.Sort(delegate ((Renderer Renderer, float Height, List<SectionRun> Sections) a, (Renderer Renderer, float Height, List<SectionRun> Sections) b)
+                pending.Sort((a, b) =>
                 {
                     int comparison = priority[a.Renderer].CompareTo(priority[b.Renderer]);
                     // Equal priorities fall back to instance id to keep the order deterministic.
@@ -153,8 +152,7 @@ namespace IsometricView
                 {
                     continue;
                 }
-                List<Lower> entries;
-                if (!cache.TryGetValue(step.Renderer, out entries))
+                if (!cache.TryGetValue(step.Renderer, out List<Lower> entries))
                 {
                     cache[step.Renderer] = entries = new List<Lower>();
                 }
@@ -522,12 +520,11 @@ namespace IsometricView
             {
                 return true;
             }
-            (LOD[] Levels, int Index) prepared;
-            if (!selectedLods.TryGetValue(group, out prepared))
+            if (!selectedLods.TryGetValue(group, out (LOD[] Levels, int Index) prepared))
             {
                 LOD[] lods = group.GetLODs();
                 Vector3 scale = group.transform.lossyScale;
-                float size = group.size * Mathf.Max(new[] { Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z) });
+                float size = group.size * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
                 float distance = Vector3.Distance(group.transform.TransformPoint(group.localReferencePoint), camera.transform.position);
                 // Relative screen height equals size × bias / (2·distance·tan(fov/2)). Size 4,
                 // bias 1, distance 10 and fov 60 give about 0.346. The 0.01 floor avoids division
