@@ -63,7 +63,7 @@ internal static class ChestFilterTooltip
         // Target(player). Each replacement takes the same receiver, so the stack keeps its shape.
         List<CodeInstruction> list = new(instructions);
         FieldInfo hoverName = AccessTools.Field(typeof(Hud), "m_hoverName");
-        MethodInfo player = AccessTools.Method(typeof(Humanoid), "GetHoverObject");
+        MethodInfo getHoverObject = AccessTools.Method(typeof(Humanoid), "GetHoverObject");
         int replacedLabels = 0;
         int replacedTargets = 0;
         foreach (CodeInstruction instruction in list)
@@ -79,7 +79,7 @@ internal static class ChestFilterTooltip
             }
             if ((instruction.opcode == OpCodes.Callvirt || instruction.opcode == OpCodes.Call)
                 && instruction.operand is MethodInfo method
-                && method.GetBaseDefinition() == player.GetBaseDefinition())
+                && method.GetBaseDefinition() == getHoverObject.GetBaseDefinition())
             {
                 instruction.opcode = OpCodes.Call;
                 instruction.operand = AccessTools.Method(

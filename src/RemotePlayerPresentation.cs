@@ -15,7 +15,7 @@ internal sealed class RemotePlayerPresentation
     private readonly Dictionary<GameObject, bool> visibility = [];
     private readonly List<Graphic> graphics = [], hiddenGraphics = [];
     private EnemyHud owner;
-    private Player localHud;
+    private Player localPlayer;
     private RectTransform movedBar;
     private Vector3 previousPosition;
 
@@ -23,11 +23,11 @@ internal sealed class RemotePlayerPresentation
     {
         Restore();
         // A different hud or player first removes the local bar from the previous hud.
-        if (owner != hud || localHud != player)
+        if (owner != hud || localPlayer != player)
         {
             Dispose();
             owner = hud;
-            localHud = player;
+            localPlayer = player;
         }
 
         if (!player || player.IsDead() || Hud.IsUserHidden()) return;
@@ -142,9 +142,9 @@ internal sealed class RemotePlayerPresentation
     {
         Restore();
         // Removes the local bar only while the owner is still the current hud instance.
-        if (owner && localHud && ReferenceEquals(owner, EnemyHud.instance))
-            owner.RemoveCharacterHud(localHud);
+        if (owner && localPlayer && ReferenceEquals(owner, EnemyHud.instance))
+            owner.RemoveCharacterHud(localPlayer);
         owner = null;
-        localHud = null;
+        localPlayer = null;
     }
 }

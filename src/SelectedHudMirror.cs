@@ -46,11 +46,11 @@ internal sealed class SelectedHudMirror {
     }
     host.pivot = source.pivot;
     host.sizeDelta = source.rect.size;
-    Vector3 native = source.lossyScale, parentScale = host.parent.lossyScale;
+    Vector3 sourceScale = source.lossyScale, parentScale = host.parent.lossyScale;
     // The mirror is drawn at twice the source's world scale, in the host parent's units. For
     // example, a source lossy scale of 0.5 under a parent of 1 gives a local scale of 1.0. The
     // 0.001 floor avoids dividing by a zero scale.
-    host.localScale = new Vector3(2f * native.x / Mathf.Max(0.001f, parentScale.x), 2f * native.y / Mathf.Max(0.001f, parentScale.y), 1f);
+    host.localScale = new Vector3(2f * sourceScale.x / Mathf.Max(0.001f, parentScale.x), 2f * sourceScale.y / Mathf.Max(0.001f, parentScale.y), 1f);
     // Centres the rect horizontally on the anchor and drops its top edge targetTopOffset below it.
     host.anchoredPosition = new Vector2(-source.rect.center.x * host.localScale.x, -PresentationTokens.Current.targetTopOffset - source.rect.yMax * host.localScale.y);
     Canvas nativeCanvas = source.GetComponentInParent<Canvas>();

@@ -23,16 +23,16 @@ internal sealed class StealthIndicatorPosition {
     Add(hud.m_targeted);
     Add(hud.m_hidden);
     var bar = hud.m_stealthBar ? hud.m_stealthBar.transform as RectTransform : null;
-    var barScale = Mathf.Max(0.001f, health.lossyScale.y);
-    float height = 0f;
+    var healthScale = Mathf.Max(0.001f, health.lossyScale.y);
+    float iconHeight = 0f;
     // Heights are converted into the health bar's local units by dividing world scales.
-    foreach (var icon in icons) {height = Mathf.Max(height, icon.rect.height * icon.lossyScale.y / barScale);}
-    var barHeight = bar ? bar.rect.height * bar.lossyScale.y / barScale : 0f;
-    var offsets = ScreenSpaceMath.StealthOffsets(health.rect.height, PresentationTokens.Current.stealthGap, barHeight, height);
+    foreach (var icon in icons) {iconHeight = Mathf.Max(iconHeight, icon.rect.height * icon.lossyScale.y / healthScale);}
+    var barHeight = bar ? bar.rect.height * bar.lossyScale.y / healthScale : 0f;
+    var offsets = ScreenSpaceMath.StealthOffsets(health.rect.height, PresentationTokens.Current.stealthGap, barHeight, iconHeight);
     if (bar) {Place(bar, health, offsets.X);}
     foreach (var icon in icons) {Place(icon, health, offsets.Y);}
   }
-  private void Add(GameObject node) {var value = node ? node.transform as RectTransform : null; if (value) {icons.Add(value);}}
+  private void Add(GameObject node) {var rect = node ? node.transform as RectTransform : null; if (rect) {icons.Add(rect);}}
   private void Place(RectTransform rect, RectTransform health, float height) {
     // Only the first position is stored, so repeated placement never overwrites the original.
     if (!positions.ContainsKey(rect)) {positions.Add(rect, rect.anchoredPosition3D);}
