@@ -65,7 +65,7 @@ namespace IsometricView
         {
             Plugin plugin = Plugin.Instance;
             if (plugin == null || !plugin.CameraController.Active || !plugin.Guard.IsCameraViewAllowed()) return;
-            if (!(Huds.GetValue(hud) is IDictionary data)) return;
+            if (Huds.GetValue(hud) is not IDictionary data) return;
             foreach (DictionaryEntry entry in data)
                 if (Visible(plugin.CameraController.Camera, Player.m_localPlayer, entry.Key as Character)
                     || (entry.Key is Player other && plugin.CombatHud.ShowPlayerBar(other)))
@@ -97,7 +97,7 @@ namespace IsometricView
         internal static GameObject NativeName(Player player)
         {
             object data = NativeData(player);
-            return data == null || !(Name.GetValue(data) is TMP_Text label) || !label ? null : label.gameObject;
+            return data == null || Name.GetValue(data) is not TMP_Text label || !label ? null : label.gameObject;
         }
 
         private static bool NativeBarVisible(Character character)
@@ -125,7 +125,7 @@ namespace IsometricView
             else if (hud && Huds.GetValue(hud) is IDictionary data)
                 foreach (DictionaryEntry entry in data)
                 {
-                    if (!(entry.Key is Character character) || !character || !character.IsBoss()) continue;
+                    if (entry.Key is not Character character || !character || !character.IsBoss()) continue;
                     GameObject bar = Gui.GetValue(entry.Value) as GameObject;
                     if (bar && bar.activeInHierarchy && !TargetPicker.Retain(character, player, controller)) HideNative(bar);
                 }

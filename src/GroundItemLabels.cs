@@ -16,10 +16,10 @@ internal sealed class GroundItemLabels
         AccessTools.StaticFieldRefAccess<List<ItemDrop>>(AccessTools.Field(typeof(ItemDrop), "s_instances"));
     private readonly List<Rect> occupied = new();
     private readonly List<ItemDrop> displayed = new();
-    private RectTransform? displayRoot;
+    private RectTransform displayRoot;
     private readonly List<TextMeshProUGUI> labels = new();
     private static bool AltHeld => ZInput.GetKey(KeyCode.LeftAlt) || ZInput.GetKey(KeyCode.RightAlt);
-    internal void Update(RectTransform root, Hud hud, IsometricCameraController controller, Player? player, bool allowed)
+    internal void Update(RectTransform root, Hud hud, IsometricCameraController controller, Player player, bool allowed)
     {
         var slot = 0;
         displayRoot = root;
@@ -28,7 +28,7 @@ internal sealed class GroundItemLabels
         var template = hud.m_hoverName;
         // When labels are not allowed, every pooled label is hidden and the previous frame's rects
         // stay cleared, so Hit finds nothing.
-        if (!allowed || !player || !template || !template!.font
+        if (!allowed || !player || !template || !template.font
             || Localization.instance == null || Hud.IsUserHidden() || !AltHeld)
         {
             for (var i = slot; i < labels.Count; i++) labels[i].transform.parent.gameObject.SetActive(false);
@@ -37,7 +37,7 @@ internal sealed class GroundItemLabels
         var tokens = PresentationTokens.Current;
         var bounds = root.rect;
         var pointerScreen =
-            ScreenCoordinates.PointerViewport is var voff ? bounds.min + Vector2.Scale(voff, bounds.size) : default;
+            bounds.min + Vector2.Scale(ScreenCoordinates.PointerViewport, bounds.size);
         foreach (var item in Instances())
         {
             if (!item || !item.isActiveAndEnabled || item.IsPiece() || controller.IsHiddenContent(item.gameObject)) continue;
@@ -50,7 +50,7 @@ internal sealed class GroundItemLabels
             // Create appends to labels, so when slot equals labels.Count the new label lands at
             // index slot.
             var label = slot < labels.Count ? labels[slot] : Create(root, template);
-            label.text = Localization.instance!.Localize(name);
+            label.text = Localization.instance.Localize(name);
             var container = (RectTransform)label.transform.parent;
             // Capped to the root size so the clamp ranges in Place are never inverted.
             var size = Vector2.Min(bounds.size,
@@ -142,7 +142,7 @@ internal sealed class GroundItemLabels
         if (displayRoot == null || !AltHeld || Hud.IsUserHidden()) return null;
         var bounds = displayRoot.rect;
         var screen =
-            ScreenCoordinates.PointerViewport is var voff ? bounds.min + Vector2.Scale(voff, bounds.size) : default;
+            bounds.min + Vector2.Scale(ScreenCoordinates.PointerViewport, bounds.size);
         for (var i = 0; i < occupied.Count; i++)
             if (occupied[i].Contains(screen)) return displayed[i];
         return null;

@@ -12,7 +12,7 @@ internal sealed class HealthWidget
 {
     internal readonly RectTransform Root;
     private readonly TMP_Text name;
-    private readonly TMP_Text value;
+    private readonly TMP_Text healthValue;
     private readonly Image fallbackFill;
     private readonly Image healthBackground;
     private readonly float width;
@@ -39,15 +39,15 @@ internal sealed class HealthWidget
         name = CreateText(source, "Name", surface.nameSize, surface.nameHeight);
         name.rectTransform.anchoredPosition = new Vector2(0f, surface.healthHeight);
         var nativeBar = FindNativeBar(hud, targetWidget);
-        var native = nativeBar ? nativeBar!.GetComponentInChildren<Image>(true) : null;
+        var native = nativeBar ? nativeBar.GetComponentInChildren<Image>(true) : null;
         // A native image with zero alpha is treated as absent: healthColor is used and its sprite
         // is not copied.
-        baseColor = native && native!.color.a > 0f ? native.color : surface.healthColor;
+        baseColor = native && native.color.a > 0f ? native.color : surface.healthColor;
         var background = Image("HealthBackground", Root, surface.surfaceColor);
         healthBackground = background;
         background.rectTransform.sizeDelta = new Vector2(width, surface.healthHeight);
         fallbackFill = Image("HealthFill", background.transform, baseColor);
-        if (native && native!.color.a > 0f)
+        if (native && native.color.a > 0f)
         {
             fallbackFill.sprite = native.sprite;
             // Only Sliced is carried over. Any other image type becomes Simple.
@@ -59,8 +59,8 @@ internal sealed class HealthWidget
         fallbackFill.rectTransform.anchorMin = fallbackFill.rectTransform.anchorMax = new Vector2(0f, 0.5f);
         fallbackFill.rectTransform.pivot = new Vector2(0f, 0.5f);
         fallbackFill.rectTransform.anchoredPosition = Vector2.zero;
-        value = CreateText(source, "HealthValue", surface.healthTextSize, surface.healthHeight);
-        value.rectTransform.anchoredPosition = Vector2.zero;
+        healthValue = CreateText(source, "HealthValue", surface.healthTextSize, surface.healthHeight);
+        healthValue.rectTransform.anchoredPosition = Vector2.zero;
         // This includes inactive children, so graphics hidden now still ignore raycasts later.
         foreach (var graphic in Root.GetComponentsInChildren<Graphic>(true)) graphic.raycastTarget = false;
     }
@@ -69,13 +69,13 @@ internal sealed class HealthWidget
     /// Prefers the enemy HUD prefab's Health/health_fast bar, using m_baseHud for a target widget
     /// and m_baseHudPlayer otherwise. Falls back to the HUD's own fast health bar.
     /// </summary>
-    private static GuiBar? FindNativeBar(Hud hud, bool targetWidget)
+    private static GuiBar FindNativeBar(Hud hud, bool targetWidget)
     {
-        if (EnemyHud.instance && EnemyHud.instance!.m_baseHudPlayer)
+        if (EnemyHud.instance && EnemyHud.instance.m_baseHudPlayer)
         {
             var prefab = targetWidget ? EnemyHud.instance.m_baseHud : EnemyHud.instance.m_baseHudPlayer;
-            var fast = prefab ? prefab!.transform.Find("Health/health_fast") : null;
-            if (fast && fast!.GetComponent<GuiBar>()) return fast!.GetComponent<GuiBar>();
+            var fast = prefab ? prefab.transform.Find("Health/health_fast") : null;
+            if (fast && fast.GetComponent<GuiBar>()) return fast.GetComponent<GuiBar>();
         }
         return hud.m_healthBarFast;
     }
@@ -116,7 +116,7 @@ internal sealed class HealthWidget
     {
         if (healthVisible == visible) return;
         healthVisible = visible;
-        healthBackground.gameObject.SetActive(visible); value.gameObject.SetActive(visible);
+        healthBackground.gameObject.SetActive(visible); healthValue.gameObject.SetActive(visible);
         var surface = PresentationTokens.Current;
         // With the bar hidden, the name drops to the bottom and Root shrinks to nameHeight.
         name.rectTransform.anchoredPosition = new Vector2(0f, visible ? surface.healthHeight : 0f);
@@ -132,17 +132,17 @@ internal sealed class HealthWidget
     internal void SetOpacity(float value) { opacity.alpha = Mathf.Clamp01(value); }
     internal bool HasVisibleContent => healthVisible || nameVisible;
     private void RefreshVisibility() { Root.gameObject.SetActive(characterVisible && HasVisibleContent); }
-    internal void Update(Character? character, bool hostile)
+    internal void Update(Character character, bool hostile)
     {
         // Unity's object truth test makes a destroyed character count as absent.
         characterVisible = character;
         RefreshVisibility();
         // Texts and fill keep their last values while no character is set.
         if (!character) return;
-        var ratio = Mathf.Clamp01(character!.GetHealthPercentage());
-        name.text = character is Player player ? player.GetPlayerName() : Localization.instance!.Localize(character.GetHoverName());
+        var ratio = Mathf.Clamp01(character.GetHealthPercentage());
+        name.text = character is Player player ? player.GetPlayerName() : Localization.instance.Localize(character.GetHoverName());
         // Rounds up, so 12.2 of 50 shows "13 / 50" and a character with 0.3 health never reads 0.
-        value.text = Mathf.CeilToInt(character.GetHealth()) + " / " + Mathf.CeilToInt(character.GetMaxHealth());
+        healthValue.text = Mathf.CeilToInt(character.GetHealth()) + " / " + Mathf.CeilToInt(character.GetMaxHealth());
         if (fallbackFill)
         {
             fallbackFill.color = hostile ? PresentationTokens.Current.threatColor : baseColor;
@@ -151,5 +151,5 @@ internal sealed class HealthWidget
         }
     }
 
-    internal void Dispose() { if (Root) Object.Destroy(Root!.gameObject); }
+    internal void Dispose() { if (Root) Object.Destroy(Root.gameObject); }
 }

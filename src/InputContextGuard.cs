@@ -25,7 +25,7 @@ internal sealed class InputContextGuard
         this.nativeInputAllowed = nativeInputAllowed ?? (() => true);
     }
 
-    internal bool IsLocal(Player player) => player && player == Player.m_localPlayer && player!.IsOwner();
+    internal bool IsLocal(Player player) => player && player == Player.m_localPlayer && player.IsOwner();
     internal bool IsModeAllowed() => ModeAllowed(false);
     // allowSeated admits only a character actually seated.
     private bool ModeAllowed(bool allowSwimming, bool allowSeated = false)
@@ -33,13 +33,13 @@ internal sealed class InputContextGuard
         var player = Player.m_localPlayer;
         // Seated counts only when allowSeated is set and the player is sitting. It then skips the
         // attached, sitting and emote checks.
-        var seated = allowSeated && player && player!.IsSitting();
+        var seated = allowSeated && player && player.IsSitting();
         return available() && config.Enabled.Value && Application.isFocused &&
             IsLocal(player) && GameCamera.instance && !GameCamera.InFreeFly() &&
-            !ZInput.IsGamepadActive() && !player!.IsDead() && !player.IsTeleporting() &&
+            !ZInput.IsGamepadActive() && !player.IsDead() && !player.IsTeleporting() &&
             !player.InCutscene() && !player.InIntro() && (allowSwimming || !player.IsSwimming()) &&
             !player.IsRiding() && (seated || (!player.IsAttached() && !player.IsSitting() && !player.InEmote())) &&
-            player!.GetDoodadController() == null && !player.GetControlledShip();
+            player.GetDoodadController() == null && !player.GetControlledShip();
     }
 
     internal bool IsUiOpen()
@@ -70,13 +70,13 @@ internal sealed class InputContextGuard
             // Matches any GUID containing the text, and only a public instance bool
             // DisplayingWindow property.
             if (guid.IndexOf("configurationmanager", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                info.Instance!.GetType().GetProperty("DisplayingWindow", BindingFlags.Instance | BindingFlags.Public)
+                info.Instance.GetType().GetProperty("DisplayingWindow", BindingFlags.Instance | BindingFlags.Public)
                     is { PropertyType: not null } property && property.PropertyType == typeof(bool))
                 ConfigurationWindows.Add((info.Instance, property));
             // Binds each panel's static parameterless bool IsVisible. A failed bind returns null
             // and is skipped.
             if (!guid.Equals("RustyMods.Almanac", StringComparison.OrdinalIgnoreCase)) continue;
-            var assembly = info.Instance!.GetType().Assembly;
+            var assembly = info.Instance.GetType().Assembly;
             foreach (var panel in new[] { "AlmanacPanel", "DialoguePanel", "NPCCustomization" })
                 if (assembly.GetType("Almanac.UI." + panel)?.GetMethod("IsVisible",
                         BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)
@@ -89,7 +89,7 @@ internal sealed class InputContextGuard
     {
         RefreshWindowBindings();
         foreach (var window in ConfigurationWindows)
-            if ((bool)window.displaying.GetValue(window.instance, null)!) return true;
+            if ((bool)window.displaying.GetValue(window.instance, null)) return true;
         return false;
     }
     /// <summary>
@@ -101,7 +101,7 @@ internal sealed class InputContextGuard
         return false;
     }
     internal bool IsGameplayInputAllowed() =>
-        IsModeAllowed() && !Player.m_localPlayer!.InPlaceMode() && !IsUiOpen() && nativeInputAllowed();
+        IsModeAllowed() && !Player.m_localPlayer.InPlaceMode() && !IsUiOpen() && nativeInputAllowed();
     // Cursor queries only; does not imply permission to move or zoom the camera.
     internal bool IsCursorInputAllowed() => IsModeAllowed() && !IsUiOpen() && nativeInputAllowed();
     internal bool IsCameraControlAllowed() => IsGameplayInputAllowed();

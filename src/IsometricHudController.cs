@@ -72,7 +72,7 @@ sealed class IsometricHudController {
       bool fallback = !Hud.IsUserHidden() && localFallback.HasVisibleContent;
       ScreenCoordinates.PlaceAbove(localFallback.Root, controller.Camera,
                                      player.GetTopPoint() +
-                                       Vector3.up * (PresentationTokens.Current.headOffset + 0.25f),
+                                       Vector3.up * (PresentationTokens.Current.headOffset + RemotePlayerPresentation.LocalLift),
                                      fallback);
       // With no native bar, the fallback becomes the anchor for the stealth indicator.
       if (!playerBar && localFallback.Root.gameObject.activeSelf) playerBar = localFallback.Root;

@@ -53,7 +53,6 @@ internal sealed class StateLease<TItem, TState>
 
     private bool Alive(TItem item)
     {
-        UnityEngine.Object value = owner(item);
-        return value;
+        return owner(item);
     }
 }
