@@ -162,8 +162,6 @@ namespace IsometricView
             Suspend();
             main = camera;
             player = localPlayer;
-            shadowOffset = extraDistance;
-            config = settings;
             revealRadius = settings.OcclusionRadius.Value;
             Camera.onPreCull += BeforeCull;
             Camera.onPostRender += AfterRender;
@@ -587,8 +585,8 @@ namespace IsometricView
     }
     internal static class NativeCursorRays
     {
-        internal static readonly HarmonyLib.AccessTools.FieldRef<Player, GameObject> Ghost =
-            HarmonyLib.AccessTools.FieldRefAccess<Player, GameObject>("m_placementGhost");
+        internal static readonly AccessTools.FieldRef<Player, GameObject> Ghost =
+            AccessTools.FieldRefAccess<Player, GameObject>("m_placementGhost");
         private static readonly RaycastHit[] PlacementHits = new RaycastHit[128];
         /// <summary>
         /// The cursor origin is used only for the local player with the camera active and cursor

@@ -293,7 +293,7 @@ internal sealed class NaturalOcclusionController
             foreach (Renderer renderer in Renderers(item.Key))
             {
                 if (renderer && renderer.enabled && !renderer.forceRenderingOff &&
-                    Covers(camera, center, renderer.bounds, haloMetres, out bool canopy))
+                    Covers(camera, center, renderer.bounds, haloMetres, out _))
                 {
                     Hidden.Add(renderer);
                     if (treeRoot) TreeRenderers.Add(renderer);

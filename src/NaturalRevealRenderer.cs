@@ -49,8 +49,8 @@ internal sealed class NaturalRevealRenderer(Action<string> warning = null, byte[
             var viewport = camera.WorldToViewportPoint(point);
             // This is the viewport height that `metres` of camera-up spans at the player, clamped
             // to .04–.45 so the halo never vanishes or covers the screen.
-            float worldMetres = Mathf.Clamp(Mathf.Abs(camera.WorldToViewportPoint(point + camera.transform.up * metres).y - viewport.y), .04f, .45f);
-            var crop = RevealMath.Crop(new System.Numerics.Vector2(viewport.x, viewport.y), new System.Numerics.Vector2(worldMetres / camera.aspect, worldMetres),
+            float haloRadius = Mathf.Clamp(Mathf.Abs(camera.WorldToViewportPoint(point + camera.transform.up * metres).y - viewport.y), .04f, .45f);
+            var crop = RevealMath.Crop(new System.Numerics.Vector2(viewport.x, viewport.y), new System.Numerics.Vector2(haloRadius / camera.aspect, haloRadius),
                 camera.pixelWidth, camera.pixelHeight);
             // When the camera itself is blocked, the whole screen is captured instead of the crop.
             if (cameraProgress > 0f) crop = new System.Numerics.Vector4(0f, 0f, 1f, 1f);
@@ -78,14 +78,14 @@ internal sealed class NaturalRevealRenderer(Action<string> warning = null, byte[
             material.SetTexture("_RevealBackground", background);
             material.SetTexture("_RevealDepth", backgroundDepth);
             material.SetVector("_RevealCrop", new Vector4(crop.X, crop.Y, crop.Z, crop.W));
-            material.SetVector("_RevealHalo", new Vector4(viewport.x, viewport.y, worldMetres / camera.aspect, worldMetres));
+            material.SetVector("_RevealHalo", new Vector4(viewport.x, viewport.y, haloRadius / camera.aspect, haloRadius));
             material.SetFloat("_RevealFeather", feather);
             material.SetFloat("_RevealStrength", 1f - InteractionMath.Opacity(progress, 0f));
             material.SetFloat("_RevealVisibility", visibility);
             ConfigureFoliage(trunkCount, trees);
             material.SetFloat("_RevealPlayerDepth", viewport.z);
-            float probeMetres = Mathf.Abs(camera.WorldToViewportPoint(point + camera.transform.up * .6f).y - viewport.y);
-            material.SetVector("_RevealProbe", new Vector4(viewport.x, viewport.y, probeMetres / camera.aspect, probeMetres));
+            float probeRadius = Mathf.Abs(camera.WorldToViewportPoint(point + camera.transform.up * .6f).y - viewport.y);
+            material.SetVector("_RevealProbe", new Vector4(viewport.x, viewport.y, probeRadius / camera.aspect, probeRadius));
             // This is the fraction of the fade covered this frame, e.g. delta .016 and duration .5
             // give .032. Max keeps a zero duration from dividing by zero.
             material.SetFloat("_RevealGateStep", Mathf.Clamp01(delta / Mathf.Max(.001f, duration)));

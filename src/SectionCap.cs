@@ -178,7 +178,7 @@ internal sealed class SectionCap
     {
         var (x, y) = Cell(point);
         var best = -1;
-        var distance = float.PositiveInfinity;
+        var bestGap = float.PositiveInfinity;
         for (var dx = -1L; dx <= 1; dx++)
             for (var dy = -1L; dy <= 1; dy++)
             {
@@ -193,8 +193,8 @@ internal sealed class SectionCap
                         continue;
                     }
                     var gap = Vector2.DistanceSquared(near, point);
-                    if (gap >= distance) continue;
-                    distance = gap;
+                    if (gap >= bestGap) continue;
+                    bestGap = gap;
                     best = edge;
                 }
             }

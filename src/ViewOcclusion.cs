@@ -35,12 +35,12 @@ internal static class ViewOcclusion
         float margin)
     {
         Vector3 directionVector = camera - player;
-        float length = directionVector.LengthSquared();
+        float lengthSquared = directionVector.LengthSquared();
         // When camera and player coincide, the nearest point is the player, which avoids dividing
         // by near zero.
-        float amount = length <= 0.0001f
+        float amount = lengthSquared <= 0.0001f
             ? 0f
-            : Math.Clamp(Vector3.Dot(point - player, directionVector) / length, 0f, 1f);
+            : Math.Clamp(Vector3.Dot(point - player, directionVector) / lengthSquared, 0f, 1f);
         return Vector3.DistanceSquared(point, player + directionVector * amount) <= margin * margin;
     }
 
