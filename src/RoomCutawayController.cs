@@ -197,7 +197,7 @@ internal sealed class RoomCutawayController
             searchRadius = config.RoomSearchRadius.Value;
             BuildingMode = config.BuildingCutaway.Value;
             Plugin.Instance?.LogVisibility("Room refresh: " +
-                (settingsChanged ? "settings/mode" : changed ? "placed/removed module" : departure != RoomDeparture.Roofed ? departure.ToString() : "entry"));
+                (settingsChanged ? "settings/mode" : changed ? "placed/removed module" : departed ? departure.ToString() : "entry"));
             // A storey change with an existing scan only re-resolves the floor from the pieces
             // already collected. A settings or topology change always rescans.
             if (departure == RoomDeparture.Floor && !settingsChanged && !changed && infos.Count > 0) ResolveFloor(player);
